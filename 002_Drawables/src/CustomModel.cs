@@ -14,8 +14,6 @@ using Vector2 = Microsoft.Xna.Framework.Vector2;
 using EngineCoreData;
 using EngineCoreData.GameObject;
 using Interfaces;
-using VertexPositionNormalTangentTexture = PinballShared.VertexPositionNormalTangentTexture;
-using VertexPositionnormalTexture = PinballShared.VertexPositionnormalTexture;
 using EngineCoreData.Resource;
 using PinballShared;
 

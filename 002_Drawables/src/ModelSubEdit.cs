@@ -17,8 +17,6 @@ using EngineCore;
 using EngineCoreData;
 using EngineCoreData.Resource;
 using Interfaces;
-using VertexPositionNormalTangentTexture = PinballShared.VertexPositionNormalTangentTexture;
-using VertexPositionnormalTexture = PinballShared.VertexPositionnormalTexture;
 using EngineCoreData.GameObject;
 using PinballShared;
 

@@ -14,6 +14,7 @@ using Interfaces;
 using Interfaces.Attributes;
 using EngineCoreData;
 using PinballShared;
+using ObjectShape = Drawables.ShapeDefinition.ShapeType;
 
 namespace Drawables
 {

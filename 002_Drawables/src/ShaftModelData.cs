@@ -3,7 +3,7 @@
 using System;
 using System.Collections.Generic;
 using BulletXNA;
-using EngineCoreData.GameCore;
+using static EngineCoreData.GameCore;
 using EngineCoreData.Resource;
 using Interfaces;
 using Microsoft.Xna.Framework;
@@ -209,6 +209,18 @@ namespace Drawables
             StarPost2,
             StarPost3,
             StarPost4,
+            NurbRectThin,
+            Nurb30Blind,
+            NurbRect,
+            NurbRectBlind,
+            NurbTile,
+            NurbBevel,
+            NutThick,
+            NutThin,
+            NutTile,
+            NutBeveled,
+            NutToothedR1,
+            NutToothedR2,
         };
 
         private ShapeType _shape;

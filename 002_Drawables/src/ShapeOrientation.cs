@@ -7,5 +7,7 @@ namespace Drawables
     {
         XY,
         XZ,
+        ZX = XZ,
+        Object = XY,
     }
 }

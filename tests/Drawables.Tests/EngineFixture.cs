@@ -1,0 +1,48 @@
+using System.Linq;
+using Drawables;
+using EngineCore;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+// All tests share one graphics device: the engine is started once, through its own start-up.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Drawables.Tests
+{
+    public class EngineFixture
+    {
+        public EngineFixture()
+        {
+            TalonGame.Start();
+        }
+    }
+
+    [CollectionDefinition("Engine")]
+    public class EngineCollection : ICollectionFixture<EngineFixture> { }
+
+    internal static class Build
+    {
+        /// <summary>
+        /// A shaft of the given shape whose curves hold one key per point, built.
+        /// </summary>
+        public static Shaft Shaft(Shaft.ShapeType shape, params Vector3[] points)
+        {
+            var shaft = new Shaft(shape);
+            for (int i = 0; i < points.Length; i++)
+            {
+                shaft.CurveX.Keys.Add(new CurveKey(i, points[i].X));
+                shaft.CurveY.Keys.Add(new CurveKey(i, points[i].Y));
+                shaft.CurveZ.Keys.Add(new CurveKey(i, points[i].Z));
+            }
+            shaft.Initialize();
+            return shaft;
+        }
+
+        public static readonly Vector3[] FourPoints = { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(2, 0.5f, 0), new Vector3(3, 0, 0) };
+
+        public static Microsoft.Xna.Framework.Graphics.ModelMeshPartCollection Parts(CustomModel model)
+        {
+            return model.ModelData.Model.Meshes.Single().MeshParts;
+        }
+    }
+}
