@@ -35,7 +35,7 @@ namespace PinballShared
         }
 
         // Defines the size in bytes of our vertex structure.
-        public static int SizeInBytes { get { return sizeof(float) * 2 * 3 + sizeof(float) * 2 * 2 + sizeof(float) * 3 * 2 + sizeof(float) + 1; } }
+        public static int SizeInBytes { get { return sizeof(float) * 2 * 3 + sizeof(float) * 2 * 2 + sizeof(float) * 3 * 2 + sizeof(float); } }
 
         // The VertexElements struct describes this vertex: the Position field holds our position, the Normal field holds our normal
         // and the TextureCoordinate field holds our texture coordinates. 

@@ -112,7 +112,7 @@ namespace Drawables {
                                               new Vector3(vPBa, 0.00f, vPBb)});
                 }
             }
-            for (int i = 1; i < points.Count; i += 2)
+            for (int i = 0; i < points.Count; i += 1)
             {
                 points[i] = Vector3.Transform(points[i], transform);
             }
