@@ -812,7 +812,7 @@ namespace Drawables
 
             for (int angle = 0; angle < 360; angle += 60)
             {
-                var newAngle = angle * angleStep;
+                var newAngle = MathHelper.ToRadians(angle);
                 float x = this.wirescale.X * (float)Math.Cos(newAngle);
                 float y = this.wirescale.Y * (float)Math.Sin(newAngle);
                 var wireOffset = new Vector3(x, y, 0.0f);

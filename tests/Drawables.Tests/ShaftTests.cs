@@ -1,3 +1,10 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using BulletPhysics;
+using EngineCoreData;
+using Interfaces;
 using Microsoft.Xna.Framework;
 using Xunit;
 
@@ -6,16 +13,229 @@ namespace Drawables.Tests
     [Collection("Engine")]
     public class ShaftTests
     {
-        [Fact]
-        public void GuideFromFourPointsHasBuffersAndCullingBox()
+        private static Shaft Guide()
         {
-            var shaft = Build.Shaft(Shaft.ShapeType.Guide, Build.FourPoints);
+            return Build.Shaft(Shaft.ShapeType.Guide, Build.FourPoints);
+        }
 
-            var part = Build.Parts(shaft)[0];
-            Assert.True(part.VertexBuffer.VertexCount > 0);
-            Assert.True(part.IndexBuffer.IndexCount > 0);
+        private static readonly Vector3[] Straight = { Vector3.Zero, Vector3.UnitX, 2 * Vector3.UnitX, 3 * Vector3.UnitX };
+
+        private static void AssertCentred(BoundingBox box)
+        {
+            Assert.True(Vector3.Distance(Vector3.Zero, (box.Min + box.Max) / 2) < 1e-4f);
+        }
+
+        // Vertices per profile: square guide 4 points, ramp 10, rubber band 4 along 10 keys
+        // (two added per span), wire ramp six 4-point wires plus two cross rings.
+        [Theory]
+        [InlineData(Shaft.ShapeType.Guide, 3 * 39 * 6)]
+        [InlineData(Shaft.ShapeType.Ramp, 9 * 39 * 6)]
+        [InlineData(Shaft.ShapeType.RubberBand, 3 * 99 * 6)]
+        [InlineData(Shaft.ShapeType.WireRamp, 6 * 40 * 4 + 2 * 180 * 4)]
+        public void EachShapeBuildsBuffersPartsAndBvhCollision(Shaft.ShapeType shape, int vertexCount)
+        {
+            var shaft = Build.Shaft(shape, Build.FourPoints);
+
+            var parts = Build.Parts(shaft);
+            Assert.Single(parts);
+            Assert.Equal(vertexCount, parts[0].VertexBuffer.VertexCount);
+            Assert.True(parts[0].IndexBuffer.IndexCount > 0);
+            Assert.Single(shaft.ModelData.MeshPartsBoundingBoxes[0]);
             var box = shaft.ModelData.MeshBoundingBox;
             Assert.True(box.Max.X > box.Min.X && box.Max.Y > box.Min.Y);
+            AssertCentred(box);
+            Assert.Equal(Vector3.Zero, shaft.Translation);
+
+            Assert.True(shaft.UseBvhCollision);
+            Assert.Single(shaft.ModelData.OptimizedBvhs[0]);
+            var arrays = shaft.ModelData.TriangleIndexVertexArrays[0];
+            Assert.Equal(parts[0].IndexBuffer.IndexCount / 3, arrays.Single().NumTriangles);
+            var body = Assert.Single(shaft.BulletCollide);
+            Assert.Equal(0.3f, body.Restitution);
+            Assert.Contains(body, BasicSimulation.DynamicsWorld.Bodies);
+        }
+
+        [Fact]
+        public void RampStartCoverIsASecondPart()
+        {
+            var ramp = Build.Shaft(Shaft.ShapeType.Ramp, Build.FourPoints);
+
+            ramp.RampStartCover = true;
+
+            Assert.Equal(2, Build.Parts(ramp).Count);
+            Assert.Equal(2, ramp.ModelData.MeshPartsBoundingBoxes[0].Count);
+        }
+
+        [Fact]
+        public void WireRampWiresLieAtSixOffsets()
+        {
+            var wireRamp = Build.Shaft(Shaft.ShapeType.WireRamp, Straight);
+
+            var vertices = wireRamp.ModelData.TriangleIndexVertexArrays[0][0].Vertices;
+            int perWire = 4 * 4 * wireRamp.Steps;
+            var starts = Enumerable.Range(0, 6).Select(w => vertices.Skip(w * perWire).Take(4).Aggregate(Vector3.Zero, (a, b) => a + b) / 4).ToList();
+            for (int i = 0; i < 6; i++)
+                for (int j = i + 1; j < 6; j++)
+                    Assert.True(Vector3.Distance(starts[i], starts[j]) > 0.5f, $"wires {i} and {j} overlap");
+        }
+
+        public static TheoryData<string, object> Settings => new TheoryData<string, object>
+        {
+            { nameof(Shaft.StartScale), new Vector3(2) },
+            { nameof(Shaft.EndScale), new Vector3(2) },
+            { nameof(Shaft.WireScale), new Vector3(2) },
+            { nameof(Shaft.Steps), 5 },
+            { nameof(Shaft.RampStartCover), true },
+            { nameof(Shaft.RampStartCoverOffset), 0.05f },
+            { nameof(Shaft.RampStartCoverRange), 0.5f },
+        };
+
+        [Theory]
+        [MemberData(nameof(Settings))]
+        public void SettingRebuildsOnlyWhenItChanges(string name, object value)
+        {
+            var shaft = Guide();
+            var property = typeof(Shaft).GetProperty(name);
+            var buffer = Build.Parts(shaft)[0].VertexBuffer;
+
+            property.SetValue(shaft, property.GetValue(shaft));
+            Assert.Same(buffer, Build.Parts(shaft)[0].VertexBuffer);
+            Assert.True(shaft.UseBvhCollision);
+
+            property.SetValue(shaft, value);
+            Assert.Equal(value, property.GetValue(shaft));
+            Assert.NotSame(buffer, Build.Parts(shaft)[0].VertexBuffer);
+            Assert.False(shaft.UseBvhCollision);
+        }
+
+        [Fact]
+        public void ShapeAlwaysRebuildsAndAnEditMovesTheOffsetIntoTranslation()
+        {
+            var shaft = Build.Shaft(Shaft.ShapeType.Guide, Straight);
+            var buffer = Build.Parts(shaft)[0].VertexBuffer;
+
+            shaft.Shape = Shaft.ShapeType.Guide;
+
+            Assert.NotSame(buffer, Build.Parts(shaft)[0].VertexBuffer);
+            Assert.False(shaft.UseBvhCollision);
+            AssertCentred(shaft.ModelData.MeshBoundingBox);
+            Assert.True(Vector3.Distance(new Vector3(1.5f, 0, 0), shaft.Translation) < 1e-4f);
+        }
+
+        [Fact]
+        public void RebuildWaitsForTheLocks()
+        {
+            var shaft = Guide();
+            using (var held = new ManualResetEventSlim())
+            using (var release = new ManualResetEventSlim())
+            {
+                var holder = new Thread(() =>
+                {
+                    VTLock._mutexPageFlip.WaitOne();
+                    held.Set();
+                    release.Wait();
+                    VTLock._mutexPageFlip.ReleaseMutex();
+                });
+                holder.Start();
+                held.Wait();
+
+                var edit = Task.Run(() => shaft.StartScale = new Vector3(2));
+                Assert.False(edit.Wait(300));
+                release.Set();
+                Assert.True(edit.Wait(30000));
+                holder.Join();
+            }
+        }
+
+        [Fact]
+        public void StepsAndCoverOffsetAreClamped()
+        {
+            var shaft = Guide();
+
+            shaft.Steps = 0;
+            shaft.RampStartCoverOffset = 2;
+
+            Assert.Equal(1, shaft.Steps);
+            Assert.Equal(3 * 3 * 6, Build.Parts(shaft)[0].VertexBuffer.VertexCount);
+            Assert.Equal(1, shaft.RampStartCoverOffset);
+        }
+
+        [Fact]
+        public void KeyEditRebuildsFromTheNewKeys()
+        {
+            var shaft = Guide();
+            var height = shaft.ModelData.MeshBoundingBox.Max.Y;
+            int changes = 0;
+            shaft.Keys[2].PropertyChanged += (s, e) => changes++;
+
+            shaft.Keys[2].Y = 3;
+
+            Assert.Equal(1, changes);
+            Assert.Equal(3, shaft.CurveY.Keys[2].Value);
+            Assert.True(shaft.ModelData.MeshBoundingBox.Max.Y > height + 1);
+
+            shaft.Keys[3].Position = 5;
+
+            Assert.Equal(5, shaft.CurveX.Keys[3].Position);
+            Assert.Equal(5, shaft.Keys[3].Position);
+            Assert.Equal(3f, shaft.Keys[3].X);
+        }
+
+        private static Shaft Restore(SerializableDictionary<object, object> bag, SceneRoots roots)
+        {
+            return (Shaft)new Shaft().CreateObject(bag, GameCore.ResourceManager, roots);
+        }
+
+        [Fact]
+        public void SavedShaftRestoresWithAUniqueId()
+        {
+            var shaft = Build.Shaft(Shaft.ShapeType.Ramp, Build.FourPoints);
+            shaft.Name = "ramp";
+            shaft.StartScale = new Vector3(0.5f);
+            shaft.Steps = 6;
+            var roots = new SceneRoots { WorldRoot = new SceneNode() };
+
+            Assert.True(shaft.SerializeOjects(out var bag, out _));
+            var first = Restore(bag, roots);
+            var second = Restore(bag, roots);
+
+            Assert.Equal(new[] { first, second }, roots.WorldRoot.Children);
+            Assert.Equal(Shaft.ShapeType.Ramp, first.Shape);
+            Assert.Equal("ramp", first.Name);
+            Assert.Equal(new Vector3(0.5f), first.StartScale);
+            Assert.Equal(6, first.Steps);
+            Assert.Equal(shaft.CurveY.Keys.Select(k => k.Value), first.CurveY.Keys.Select(k => k.Value));
+            Assert.Equal(Build.Parts(shaft)[0].VertexBuffer.VertexCount, Build.Parts(first)[0].VertexBuffer.VertexCount);
+            Assert.Equal(shaft.ModelData.MeshBoundingBox, first.ModelData.MeshBoundingBox);
+            Assert.NotEqual(first.ID, second.ID);
+        }
+
+        [Fact]
+        public void SpawnedShaftIsNotSaved()
+        {
+            var shaft = Guide();
+            shaft.IsSpawned = true;
+
+            Assert.False(shaft.SerializeOjects(out var bag, out var types));
+            Assert.Null(bag);
+            Assert.Null(types);
+        }
+
+        [Fact]
+        public void CloneIsABuiltCopy()
+        {
+            var shaft = Build.Shaft(Shaft.ShapeType.RubberBand, Build.FourPoints);
+            shaft.Name = "band";
+            shaft.EndScale = new Vector3(2);
+
+            var clone = (Shaft)shaft.Clone();
+
+            Assert.Equal("bandCLONE_NAME_SUFFIX", clone.Name);
+            Assert.Equal(Shaft.ShapeType.RubberBand, clone.Shape);
+            Assert.Equal(new Vector3(2), clone.EndScale);
+            Assert.Equal(shaft.CurveX.Keys.Select(k => k.Value), clone.CurveX.Keys.Select(k => k.Value));
+            Assert.Equal(Build.Parts(shaft)[0].VertexBuffer.VertexCount, Build.Parts(clone)[0].VertexBuffer.VertexCount);
+            Assert.Equal(shaft.ModelData.MeshBoundingBox, clone.ModelData.MeshBoundingBox);
         }
     }
 }
