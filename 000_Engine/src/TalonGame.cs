@@ -25,6 +25,8 @@ namespace EngineCore
         {
             new GraphicsDeviceManager(this) { GraphicsProfile = GraphicsProfile.HiDef };
             Content.RootDirectory = Path.Combine(AppContext.BaseDirectory, "Content");
+            // Device calls from other threads wait for the loop's next tick, so it ticks often.
+            TargetElapsedTime = TimeSpan.FromMilliseconds(4);
         }
 
         public static TalonGame Game { get; private set; }

@@ -1,6 +1,10 @@
+using System;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Drawables;
 using EngineCore;
+using Interfaces;
 using Microsoft.Xna.Framework;
 using Xunit;
 
@@ -39,6 +43,32 @@ namespace Drawables.Tests
         }
 
         public static readonly Vector3[] FourPoints = { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(2, 0.5f, 0), new Vector3(3, 0, 0) };
+
+        /// <summary>
+        /// Holds the page-flip lock on another thread: the edit must wait for it, then finish.
+        /// </summary>
+        public static void AssertWaitsForPageFlip(Action edit)
+        {
+            using (var held = new ManualResetEventSlim())
+            using (var release = new ManualResetEventSlim())
+            {
+                var holder = new Thread(() =>
+                {
+                    VTLock._mutexPageFlip.WaitOne();
+                    held.Set();
+                    release.Wait();
+                    VTLock._mutexPageFlip.ReleaseMutex();
+                });
+                holder.Start();
+                held.Wait();
+
+                var task = Task.Run(edit);
+                Assert.False(task.Wait(300));
+                release.Set();
+                Assert.True(task.Wait(30000));
+                holder.Join();
+            }
+        }
 
         public static Microsoft.Xna.Framework.Graphics.ModelMeshPartCollection Parts(CustomModel model)
         {

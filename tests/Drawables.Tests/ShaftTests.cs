@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using BulletPhysics;
 using EngineCoreData;
 using Interfaces;
@@ -126,25 +124,8 @@ namespace Drawables.Tests
         public void RebuildWaitsForTheLocks()
         {
             var shaft = Guide();
-            using (var held = new ManualResetEventSlim())
-            using (var release = new ManualResetEventSlim())
-            {
-                var holder = new Thread(() =>
-                {
-                    VTLock._mutexPageFlip.WaitOne();
-                    held.Set();
-                    release.Wait();
-                    VTLock._mutexPageFlip.ReleaseMutex();
-                });
-                holder.Start();
-                held.Wait();
 
-                var edit = Task.Run(() => shaft.StartScale = new Vector3(2));
-                Assert.False(edit.Wait(300));
-                release.Set();
-                Assert.True(edit.Wait(30000));
-                holder.Join();
-            }
+            Build.AssertWaitsForPageFlip(() => shaft.StartScale = new Vector3(2));
         }
 
         [Fact]
