@@ -107,6 +107,8 @@ namespace EngineCore
                 context.RenderTracer = Camera;
                 context.IsDiffusePass = true;
                 CurrentGameLevel.SceneWorldRoot.Draw(Camera);
+                // Non-deferred parts are drawn last, blended over what is there.
+                GraphicsDevice.BlendState = BlendState.AlphaBlend;
                 foreach (var part in bag)
                 {
                     if (part.NoDeferred)

@@ -206,8 +206,8 @@ namespace Drawables
             // Height over width aspect ratio given to the effect, e.g. 720/1280 = 0.5625.
             sphereEffect.Parameters["NormalMatrixX"].SetValue((float)renderTracer.Viewport.Height / (float)renderTracer.Viewport.Width);
             sphereEffect.CurrentTechnique.Passes[0].Apply();
-            // The primitive count passed is the point count.
-            GameCore.RenderContext.RenderTracer.Device.DrawPrimitives(PrimitiveType.LineStrip, 0, Vertices.Count);
+            // A line strip of n points has n - 1 segments.
+            GameCore.RenderContext.RenderTracer.Device.DrawPrimitives(PrimitiveType.LineStrip, 0, Vertices.Count - 1);
 
             // At least three points are needed before any triangle can be formed.
             if (Vertices.Count > 2)
@@ -222,7 +222,7 @@ namespace Drawables
                 basicEffect.View = renderTracer.View;
                 basicEffect.Projection = renderTracer.Projection;
                 basicEffect.CurrentTechnique.Passes[0].Apply();
-                GameCore.RenderContext.RenderTracer.Device.DrawPrimitives(PrimitiveType.TriangleList, 0, Vertices.Count - 2);
+                GameCore.RenderContext.RenderTracer.Device.DrawPrimitives(PrimitiveType.TriangleStrip, 0, Vertices.Count - 2);
             }
         }
 
