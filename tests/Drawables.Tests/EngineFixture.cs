@@ -45,6 +45,26 @@ namespace Drawables.Tests
         public static readonly Vector3[] FourPoints = { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(2, 0.5f, 0), new Vector3(3, 0, 0) };
 
         /// <summary>
+        /// Setting a property to its own value leaves the model as it is; a new value rebuilds it
+        /// and turns BVH collision off.
+        /// </summary>
+        public static void AssertRebuildsOnlyOnChange(CustomModel model, string name, object value)
+        {
+            var property = model.GetType().GetProperty(name);
+            var useBvh = model.GetType().GetProperty("UseBvhCollision");
+            var buffer = Parts(model)[0].VertexBuffer;
+
+            property.SetValue(model, property.GetValue(model));
+            Assert.Same(buffer, Parts(model)[0].VertexBuffer);
+            Assert.True((bool)useBvh.GetValue(model));
+
+            property.SetValue(model, value);
+            Assert.Equal(value, property.GetValue(model));
+            Assert.NotSame(buffer, Parts(model)[0].VertexBuffer);
+            Assert.False((bool)useBvh.GetValue(model));
+        }
+
+        /// <summary>
         /// Holds the page-flip lock on another thread: the edit must wait for it, then finish.
         /// </summary>
         public static void AssertWaitsForPageFlip(Action edit)

@@ -99,17 +99,8 @@ namespace Drawables.Tests
         {
             var peg = Peg();
             peg.UseBvhCollision = true;
-            var property = typeof(Peg).GetProperty(name);
-            var buffer = Build.Parts(peg)[0].VertexBuffer;
 
-            property.SetValue(peg, property.GetValue(peg));
-            Assert.Same(buffer, Build.Parts(peg)[0].VertexBuffer);
-            Assert.True(peg.UseBvhCollision);
-
-            property.SetValue(peg, value);
-            Assert.Equal(value, property.GetValue(peg));
-            Assert.NotSame(buffer, Build.Parts(peg)[0].VertexBuffer);
-            Assert.False(peg.UseBvhCollision);
+            Build.AssertRebuildsOnlyOnChange(peg, name, value);
         }
 
         [Fact]

@@ -92,18 +92,7 @@ namespace Drawables.Tests
         [MemberData(nameof(Settings))]
         public void SettingRebuildsOnlyWhenItChanges(string name, object value)
         {
-            var shaft = Guide();
-            var property = typeof(Shaft).GetProperty(name);
-            var buffer = Build.Parts(shaft)[0].VertexBuffer;
-
-            property.SetValue(shaft, property.GetValue(shaft));
-            Assert.Same(buffer, Build.Parts(shaft)[0].VertexBuffer);
-            Assert.True(shaft.UseBvhCollision);
-
-            property.SetValue(shaft, value);
-            Assert.Equal(value, property.GetValue(shaft));
-            Assert.NotSame(buffer, Build.Parts(shaft)[0].VertexBuffer);
-            Assert.False(shaft.UseBvhCollision);
+            Build.AssertRebuildsOnlyOnChange(Guide(), name, value);
         }
 
         [Fact]
