@@ -64,6 +64,15 @@ namespace Drawables.Tests
             Assert.False((bool)useBvh.GetValue(model));
         }
 
+        public static void AssertSpawnedIsNotSaved(CustomModel model)
+        {
+            model.IsSpawned = true;
+
+            Assert.False(model.SerializeOjects(out var bag, out var types));
+            Assert.Null(bag);
+            Assert.Null(types);
+        }
+
         /// <summary>
         /// Holds the page-flip lock on another thread: the edit must wait for it, then finish.
         /// </summary>

@@ -203,12 +203,7 @@ namespace Drawables.Tests
         [Fact]
         public void SpawnedPegIsNotSaved()
         {
-            var peg = Peg();
-            peg.IsSpawned = true;
-
-            Assert.False(peg.SerializeOjects(out var bag, out var types));
-            Assert.Null(bag);
-            Assert.Null(types);
+            Build.AssertSpawnedIsNotSaved(Peg());
         }
     }
 }

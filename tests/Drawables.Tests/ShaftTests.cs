@@ -183,12 +183,7 @@ namespace Drawables.Tests
         [Fact]
         public void SpawnedShaftIsNotSaved()
         {
-            var shaft = Guide();
-            shaft.IsSpawned = true;
-
-            Assert.False(shaft.SerializeOjects(out var bag, out var types));
-            Assert.Null(bag);
-            Assert.Null(types);
+            Build.AssertSpawnedIsNotSaved(Guide());
         }
 
         [Fact]
