@@ -249,16 +249,16 @@ namespace Drawables
             clone.Name = Name + CloneNameSuffix;
             clone.WorldTransform = WorldTransform;
 
-            // The same CurveKey objects are added to the clone's curves rather than copies, so a
-            // later edit to a key's value shows in both shafts.
+            // The clone's curves get copies of the keys, so an edit to one shaft's keys leaves
+            // the other's as they are.
             foreach (var key in CurveX.Keys)
-                clone.CurveX.Keys.Add(key);
+                clone.CurveX.Keys.Add(key.Clone());
 
             foreach (var key in CurveY.Keys)
-                clone.CurveY.Keys.Add(key);
+                clone.CurveY.Keys.Add(key.Clone());
 
             foreach (var key in CurveZ.Keys)
-                clone.CurveZ.Keys.Add(key);
+                clone.CurveZ.Keys.Add(key.Clone());
 
             clone.Vertices.AddRange(Vertices.ToList());
             clone.StartScale = StartScale;
@@ -1427,6 +1427,10 @@ namespace Drawables
         /// </summary>
         private void KeySetterUpper(object sender, EventArgs args)
         {
+            // The edit is in the keys, whose order a Position edit can change. Vertices follows
+            // them, so the rebuild does not copy the old points back over the edit.
+            for (int k = 0; k < Vertices.Count; k++)
+                Vertices[k] = new Vector3(CurveX.Keys[k].Value, CurveY.Keys[k].Value, CurveZ.Keys[k].Value);
             TraceShaftRebuild();
         }
 

@@ -133,7 +133,8 @@ namespace Drawables.Tests
         [Fact]
         public void KeyEditRebuildsFromTheNewKeys()
         {
-            var shaft = Guide();
+            Assert.True(Guide().SerializeOjects(out var bag, out _));
+            var shaft = Restore(bag, new SceneRoots { WorldRoot = new SceneNode() });
             var height = shaft.ModelData.MeshBoundingBox.Max.Y;
             int changes = 0;
             shaft.Keys[2].PropertyChanged += (s, e) => changes++;
@@ -144,11 +145,11 @@ namespace Drawables.Tests
             Assert.Equal(3, shaft.CurveY.Keys[2].Value);
             Assert.True(shaft.ModelData.MeshBoundingBox.Max.Y > height + 1);
 
-            shaft.Keys[3].Position = 5;
+            shaft.Keys[1].Position = 5;
 
-            Assert.Equal(5, shaft.CurveX.Keys[3].Position);
-            Assert.Equal(5, shaft.Keys[3].Position);
-            Assert.Equal(3f, shaft.Keys[3].X);
+            Assert.Equal(new[] { 0f, 2, 3, 5 }, shaft.Keys.Select(k => k.Position));
+            Assert.Equal(new[] { 0f, 2, 3, 1 }, shaft.CurveX.Keys.Select(k => k.Value));
+            Assert.Equal(shaft.Keys.Select(k => new Vector3(k.X, k.Y, k.Z)), shaft.Vertices);
         }
 
         private static Shaft Restore(SerializableDictionary<object, object> bag, SceneRoots roots)
@@ -201,6 +202,10 @@ namespace Drawables.Tests
             Assert.Equal(shaft.CurveX.Keys.Select(k => k.Value), clone.CurveX.Keys.Select(k => k.Value));
             Assert.Equal(Build.Parts(shaft)[0].VertexBuffer.VertexCount, Build.Parts(clone)[0].VertexBuffer.VertexCount);
             Assert.Equal(shaft.ModelData.MeshBoundingBox, clone.ModelData.MeshBoundingBox);
+
+            clone.Keys[2].Y = 5;
+
+            Assert.Equal(0.5f, shaft.CurveY.Keys[2].Value);
         }
     }
 }
