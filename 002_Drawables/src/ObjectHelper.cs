@@ -95,8 +95,7 @@ namespace Drawables {
 
 
 
-			// Assumes res keys are contiguous; optimize can remove steps, which would make this
-			// count disagree with the rings actually kept.
+			// res keys run 0..Count-1 over the rings actually kept, also when optimize drops steps.
 			var totalnewPrims = (pointList.Count - 1) * (res.Keys.Count - 1) * 2;
 			numPrimitives += totalnewPrims;
 			var totalnewIndices = totalnewPrims * 3;
@@ -109,7 +108,7 @@ namespace Drawables {
 
 			currentVertices.AddRange(extruded);
 
-			subParts.Add(new SubObjectInfo(0, 0, indexBufList.Count, extruded.Length, numPrimitives, extruded.ToList().Select(x => x.Position).ToList(), indexBufList.ToList(), extruded.Select(x => x.Position).ToList() ));
+			subParts.Add(new SubObjectInfo(0, indexBufList.Count - totalnewIndices, totalnewIndices, extruded.Length, totalnewPrims, extruded.ToList().Select(x => x.Position).ToList(), indexbuf.ToList(), extruded.Select(x => x.Position).ToList() ));
 
 
 		}
@@ -211,7 +210,7 @@ namespace Drawables {
 				foreach (var mp in m.MeshParts) {
 
 
-					var indices = new short[mp.IndexBuffer.IndexCount];
+					var indices = new short[mp.PrimitiveCount * 3];
 
 					var pos = new Vector3[mp.NumVertices];
 					var norm = new Vector3[mp.NumVertices];
@@ -220,8 +219,8 @@ namespace Drawables {
 					var uv = new Vector2[mp.NumVertices];
 
 					// Indices are read as 16-bit, so a part can address at most 32767 vertices
-					// without going negative.
-					mp.IndexBuffer.GetData<short>(0, indices, mp.StartIndex, mp.IndexBuffer.IndexCount);
+					// without going negative. Only this part's indices are read, from its start index.
+					mp.IndexBuffer.GetData<short>(mp.StartIndex * sizeof(short), indices, 0, indices.Length);
 
 					try {
 						VertexDeclaration verts = mp.VertexBuffer.VertexDeclaration;
@@ -254,22 +253,22 @@ namespace Drawables {
 						
 						var indlist = new List<int>();
 						foreach (var i in indices) {
-							// numVertices is only advanced after each whole mesh, so parts inside
-							// one mesh all get the same base offset.
-							indlist.Add(i + numVertices);
+							// numVertices is only advanced after each whole mesh, so the parts
+							// already read from this mesh (nvert) are added to the base offset.
+							indlist.Add(i + numVertices + nvert);
 					
 						}
 						var layerpoints = new ShaftVertexFormat[pos.Length];
 						var worldTransform = m.ParentBone.Transform;
 
 						// Scale and lift apply only to positions; normals, tangents and binormals
-						// get the bone transform alone.
+						// get the bone transform alone, without its translation.
 						worldTransform *= Matrix.CreateScale( widthScale, heightScale, widthScale) * Matrix.CreateTranslation(Vector3.UnitY * offset);
 						for (int i = 0; i < pos.Length; i += 1) {
 							layerpoints[i].Position = Vector3.Transform((pos[i]), worldTransform);
-							layerpoints[i].Normal = Vector3.Transform((norm[i]), m.ParentBone.Transform);
-							layerpoints[i].BiNormal = Vector3.Transform((bitan[i]), m.ParentBone.Transform);
-							layerpoints[i].Tangent = Vector3.Transform((tan[i]), m.ParentBone.Transform);
+							layerpoints[i].Normal = Vector3.TransformNormal((norm[i]), m.ParentBone.Transform);
+							layerpoints[i].BiNormal = Vector3.TransformNormal((bitan[i]), m.ParentBone.Transform);
+							layerpoints[i].Tangent = Vector3.TransformNormal((tan[i]), m.ParentBone.Transform);
 							layerpoints[i].TextureCoordinate0 = uv[i];
 						}
  
@@ -340,7 +339,7 @@ namespace Drawables {
 				Vector3 bin = Vector3.Zero;
 				Vector3 norm = Vector3.Zero;
 
-				EngineCoreData.Tools.PolyHelper.ComputeFaceTBN(v1.Position, v0.Position, v2.Position, tex2, tex0, tex1, ref tang, ref bin, ref norm);
+				EngineCoreData.Tools.PolyHelper.ComputeFaceTBN(v1.Position, v0.Position, v2.Position, tex1, tex0, tex2, ref tang, ref bin, ref norm);
 
 
 				v0.Tangent = tang;
@@ -390,10 +389,10 @@ namespace Drawables {
 
 					var tc1 = vtx[yPos + xx].TextureCoordinate0;
 					var tc2 = vtx[yPos + xx + 1].TextureCoordinate0;
-					var tc3 = vtx[yPos + xx + xPos].TextureCoordinate0;
+					var tc3 = vtx[yPos + xx + xPos + 1].TextureCoordinate0;
 					
 					Vector3 vtang = Vector3.Zero, vbin = Vector3.Zero, norm = Vector3.Zero;
-				EngineCoreData.Tools.PolyHelper.ComputeFaceTBN(refpup1.Position, refp.Position, refpupone.Position,  tc3,tc1,tc2, ref vtang, ref vbin,ref norm);
+				EngineCoreData.Tools.PolyHelper.ComputeFaceTBN(refpup1.Position, refp.Position, refpupone.Position,  tc2,tc1,tc3, ref vtang, ref vbin,ref norm);
 
 				
 					// Normals are per quad and written to all four corners, so a vertex shared by
@@ -447,9 +446,9 @@ namespace Drawables {
 
 		/// <summary>
 		/// Sweeps pointList along the curve given by the three component curves and returns one
-		/// transformed ring per kept step, keyed by step number. steps is clamped to 1..255, and at
+		/// transformed ring per kept step, keyed 0..Count-1 in order. steps is clamped to 1..255, and at
 		/// 1 the step size divides by zero. The curve parameter runs over key indices, so
-		/// curveStart 0.5 on a 5-key curve starts at s = 2.
+		/// curveStart 0.5 on a 5-key curve starts at s = 2, and curveEnd 1 ends at the last key.
 		/// </summary>
 		public static Dictionary<int, List<Vector3>> ExtrudePointsAlongCurve(Vector3 up, List<Vector3> pointList, 
 			ICurve curveX, ICurve curveY, ICurve curveZ, int steps, 
@@ -498,7 +497,7 @@ namespace Drawables {
 
 			for (int i = 1; i < steps; i += 1) {
 
-				var translationAmt = s + ((float)(i) / (float)(steps - 1)) * (ckcount) * curveEnd;
+				var translationAmt = s + ((float)(i) / (float)(steps - 1)) * (ckcount) * (curveEnd - curveStart);
 				var p3 = new Vector3(curveX.Evaluate(translationAmt), curveY.Evaluate(translationAmt), curveZ.Evaluate(translationAmt));
 				var newDiff = Vector3.Normalize(p3 - p1);
 
@@ -507,15 +506,15 @@ namespace Drawables {
 
 				}
 
-				// With optimize on, a step whose direction matches the previous one is dropped, so
-				// keys can have gaps; the last step is always kept.
+				// With optimize on, a step whose direction matches the previous one is dropped; the
+				// kept rings are keyed in order without gaps, and the last step is always kept.
 				if ((!optimize || newDiff != prevDiff) || i == steps - 1) {
 				
 					Matrix m;
 
 					if (transformpoints) {
 						m = Matrix.CreateWorld(p3, newDiff, Vector3.Up);
-						m.Translation += offset.X * m.Left + offset.Y * mn.Up;
+						m.Translation += offset.X * m.Left + offset.Y * m.Up;
 					}else {
 						m = Matrix.CreateTranslation(p3);
 					}
@@ -529,7 +528,7 @@ namespace Drawables {
 				
 					Transformpoints(ref transformed, m, scaleCoerce);
 
-					res.Add(i, transformed);
+					res.Add(res.Count, transformed);
 
 				}
 

@@ -165,6 +165,16 @@ namespace Drawables.Tests
             Assert.Equal(5 * 4 * 2, primitives);
             Assert.Equal(primitives * 3, indices.Count);
             Assert.Single(parts);
+
+            // Optimized along a straight line, the middle rings are dropped: 2 rings, 10 triangles.
+            ObjectHelper.ExtrudeShapeAlongCurve(shape, ref primitives, ref vertexCount, ref indexCount, ref vertices, ref indices, ref parts, Vector3.Up,
+                Line(0, 4), Line(0, 0), Line(0, 0), 5, Matrix.Identity, Vector3.One, Vector3.One);
+
+            Assert.Equal(6 * 5 + 6 * 2, vertices.Count);
+            Assert.Equal(120, parts[1].StartIndex);
+            Assert.Equal(30, parts[1].IndexCount);
+            Assert.Equal(10, parts[1].NumPrimitives);
+            Assert.All(indices.Skip(120), i => Assert.InRange(i, 30, 41));
         }
 
         [Fact]
@@ -183,6 +193,31 @@ namespace Drawables.Tests
                 Assert.All(rings[i], p => Assert.Equal(i, p.X, 4));
                 Assert.Equal(1 + i / 4f, Vector3.Distance(rings[i][0], centre) / (float)Math.Sqrt(2), 4);
             }
+
+            // From halfway to the end: the three rings stand on keys 1, 1.5 and 2.
+            var half = ObjectHelper.ExtrudePointsAlongCurve(Vector3.Up, square, Line(0, 4), Line(1, 1), Line(0, 0), 3,
+                Matrix.Identity, Vector3.One, Vector3.One, false, default(Vector3), 0.5f);
+            Assert.Equal(new[] { 2f, 3, 4 }, half.Values.Select(r => (float)Math.Round(r[0].X, 4)));
+        }
+
+        [Fact]
+        public void ExtrudedOffsetStaysOnEachRingsOwnUpAxis()
+        {
+            var x = new ExtendedCurve();
+            var y = new ExtendedCurve();
+            for (int i = 0; i < 4; i++)
+            {
+                x.Keys.Add(new CurveKey(i, i));
+                y.Keys.Add(new CurveKey(i, i < 2 ? 0 : i - 1));
+            }
+            x.ComputeTangents(CurveTangent.Linear, CurveTangent.Linear);
+            y.ComputeTangents(CurveTangent.Linear, CurveTangent.Linear);
+
+            var rings = ObjectHelper.ExtrudePointsAlongCurve(Vector3.Up, new List<Vector3> { Vector3.Zero }, x, y, Line(0, 0), 4,
+                Matrix.Identity, Vector3.One, Vector3.One, false, new Vector3(0, 1, 0));
+
+            // The last span climbs at 45 degrees, so its ring is lifted square to that slope.
+            AssertNear(new Vector3(3, 2, 0) + Vector3.Normalize(new Vector3(-1, 1, 0)), rings[3][0], 1e-4f);
         }
 
         [Fact]
@@ -205,6 +240,61 @@ namespace Drawables.Tests
             var box = BoundingBox.CreateFromPoints(vertices.Skip(120).Select(v => v.Position));
             AssertNear(new Vector3(-2, 0.5f, -2), box.Min);
             AssertNear(new Vector3(2, 0.5f, 2), box.Max);
+        }
+
+        /// <summary>
+        /// Hands ImportNativeMesh one model, as the content folder would: two quad parts of one
+        /// mesh that share its buffers, under a bone lifted by 10.
+        /// </summary>
+        private class TwoPartModel : IResourceManager
+        {
+            public EngineCoreData.Resource.EffectMaterialResource LoadEffectMaterial(string name)
+            {
+                return null;
+            }
+
+            public Model LoadModel(string path)
+            {
+                var device = EngineCoreData.GameCore.Game.GraphicsDevice;
+                var corners = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(1, 0, 1), new Vector3(0, 0, 1) };
+                var vertices = new VertexBuffer(device, ShaftVertexFormat.VertexDeclaration, 8, BufferUsage.None);
+                vertices.SetData(corners.Concat(corners.Select(c => c + Vector3.UnitX * 5)).Select(c => new ShaftVertexFormat(c, Vector3.Up, Vector2.Zero)).ToArray());
+                var indices = new IndexBuffer(device, IndexElementSize.SixteenBits, 12, BufferUsage.None);
+                indices.SetData(new short[] { 0, 1, 2, 0, 2, 3, 0, 1, 2, 0, 2, 3 });
+                var parts = Enumerable.Range(0, 2).Select(p => new ModelMeshPart { VertexBuffer = vertices, IndexBuffer = indices, StartIndex = 6 * p, VertexOffset = 4 * p, NumVertices = 4, PrimitiveCount = 2 }).ToList();
+                var mesh = new ModelMesh(device, parts);
+                var bone = new ModelBone { Transform = Matrix.CreateTranslation(0, 10, 0) };
+                bone.AddMesh(mesh);
+                mesh.ParentBone = bone;
+                return new Model(device, new List<ModelBone> { bone }, new List<ModelMesh> { mesh });
+            }
+        }
+
+        [Fact]
+        public void ImportedPartsKeepTheirOwnIndicesAndUnitNormals()
+        {
+            var vertices = new List<ShaftVertexFormat>();
+            var indices = new List<int>();
+            var parts = new List<SubObjectInfo>();
+            int primitives = 0, vertexCount = 0, indexCount = 0;
+            ObjectHelper.CreateSpacer(ShapeOrientation.Object, ref vertices, ref indices, ref primitives, ref vertexCount, ref indexCount, ref parts, Matrix.Identity, 1, 1);
+            var manager = typeof(EngineCoreData.GameCore).GetProperty(nameof(EngineCoreData.GameCore.ResourceManager));
+            var content = manager.GetValue(null);
+            manager.SetValue(null, new TwoPartModel());
+            try
+            {
+                ObjectHelper.ImportNativeMesh("two parts", ref primitives, ref vertexCount, ref indexCount, ref vertices, ref indices, ref parts, 1, 1, 0);
+            }
+            finally
+            {
+                manager.SetValue(null, content);
+            }
+
+            Assert.Equal(3, parts.Count);
+            Assert.Equal(new[] { 120, 121, 122, 120, 122, 123, 124, 125, 126, 124, 126, 127 }, indices.Skip(552));
+            Assert.Equal(128, vertexCount);
+            AssertNear(new Vector3(5, 10, 0), vertices[124].Position);
+            Assert.All(vertices.Skip(120), v => AssertNear(Vector3.Up, v.Normal));
         }
 
         [Fact]
