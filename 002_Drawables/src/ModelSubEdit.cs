@@ -183,9 +183,12 @@ namespace Drawables
                 verticesBuffer.Dispose();
             }
             // Position-only buffer sized to the point count; with zero points there is nothing to
-            // draw.
-            verticesBuffer = new VertexBuffer(GameCore.Game.GraphicsDevice, VertexPosition.VertexDeclaration, Vertices.Count, BufferUsage.None);
-            verticesBuffer.SetData(Vertices.ToArray());
+            // draw and no buffer is made.
+            if (Vertices.Count > 0)
+            {
+                verticesBuffer = new VertexBuffer(GameCore.Game.GraphicsDevice, VertexPosition.VertexDeclaration, Vertices.Count, BufferUsage.None);
+                verticesBuffer.SetData(Vertices.ToArray());
+            }
 
             modelPartsMatData = new EngineCoreData.Resource.ModelPartsMaterialData(this);
             // A custom draw callback is used instead of the basic effect path, outside the
@@ -230,8 +233,8 @@ namespace Drawables
         {
             base.OnDraw(ref renderTracer);
             // Queued only in the diffuse or G-buffer passes, so the outline is added once per
-            // camera pass.
-            if (GameCore.RenderContext.IsDiffusePass || GameCore.RenderContext.IsGBufferPass)
+            // camera pass, and only when it has at least one segment.
+            if ((GameCore.RenderContext.IsDiffusePass || GameCore.RenderContext.IsGBufferPass) && Vertices.Count > 1)
             {
 
                 GameCore.BatchRenderBag[renderTracer.Camera].Add(this.modelPartsMatData);
@@ -315,22 +318,29 @@ namespace Drawables
                 VTLock._mutexBulletThread.WaitOne();
                 VTLock._mutexUpdateThread.WaitOne();
                 VTLock._mutexPageFlip.WaitOne();
-                // The model is queued for removal and re-addition around the rebuild so its scene
-                // entry is refreshed with the new geometry.
-                RemovalItem.AddRemovalItem(theModel, false);
+                try
+                {
+                    // The model is queued for removal and re-addition around the rebuild so its scene
+                    // entry is refreshed with the new geometry.
+                    RemovalItem.AddRemovalItem(theModel, false);
 
-                // Replaces the model's points with the edited copy before Initialize rebuilds from
-                // them.
-                theModel.Vertices.Clear();
-                theModel.Vertices.AddRange(Vertices);
-                theModel.Rebuild = true;
-                theModel.Initialize();
+                    // Replaces the model's points with the edited copy before Initialize rebuilds from
+                    // them.
+                    theModel.Vertices.Clear();
+                    theModel.Vertices.AddRange(Vertices);
+                    theModel.Rebuild = true;
+                    theModel.Initialize();
 
-                AdditionItem.AddAditionItem(TalonGame.Game.CurrentGameLevel.SceneWorldRoot, theModel);
-                base.Initialize();
-                VTLock._mutexPageFlip.ReleaseMutex();
-                VTLock._mutexBulletThread.ReleaseMutex();
-                VTLock._mutexUpdateThread.ReleaseMutex();
+                    AdditionItem.AddAditionItem(TalonGame.Game.CurrentGameLevel.SceneWorldRoot, theModel);
+                    base.Initialize();
+                }
+                finally
+                {
+                    // Released also when the rebuild throws, so the other threads are not blocked.
+                    VTLock._mutexPageFlip.ReleaseMutex();
+                    VTLock._mutexBulletThread.ReleaseMutex();
+                    VTLock._mutexUpdateThread.ReleaseMutex();
+                }
 
             }
             // Cleared even without a rebuild, so a later click with no drag causes none.

@@ -155,20 +155,25 @@ namespace Drawables
             VTLock._mutexBulletThread.WaitOne();
             VTLock._mutexUpdateThread.WaitOne();
             VTLock._mutexPageFlip.WaitOne();
+            try
+            {
+                Rebuild = true;
+                // Any setting that routes through here switches BVH collision off for the rebuilt
+                // shape. SetupCollisionData and SetupModelData then skip the BVH work, and the
+                // builders set Translation to the mesh centre instead.
+                UseBvhCollision = false;
 
-            Rebuild = true;
-            // Any setting that routes through here switches BVH collision off for the rebuilt
-            // shape. SetupCollisionData and SetupModelData then skip the BVH work, and the
-            // builders set Translation to the mesh centre instead.
-            UseBvhCollision = false;
-
-            // Initialize runs Init, which rebuilds the geometry because Rebuild is set. It also
-            // re-creates the key holders and their PropertyChanged handlers.
-            Initialize();
-
-            VTLock._mutexBulletThread.ReleaseMutex();
-            VTLock._mutexUpdateThread.ReleaseMutex();
-            VTLock._mutexPageFlip.ReleaseMutex();
+                // Initialize runs Init, which rebuilds the geometry because Rebuild is set. It also
+                // re-creates the key holders and their PropertyChanged handlers.
+                Initialize();
+            }
+            finally
+            {
+                // Released also when the rebuild throws, so the other threads are not blocked.
+                VTLock._mutexBulletThread.ReleaseMutex();
+                VTLock._mutexUpdateThread.ReleaseMutex();
+                VTLock._mutexPageFlip.ReleaseMutex();
+            }
         }
 
         [XmlIgnore]
@@ -263,6 +268,10 @@ namespace Drawables
             clone.Vertices.AddRange(Vertices.ToList());
             clone.StartScale = StartScale;
             clone.EndScale = EndScale;
+            clone.WireScale = WireScale;
+            clone.RampStartCover = RampStartCover;
+            clone.RampStartCoverOffset = RampStartCoverOffset;
+            clone.RampStartCoverRange = RampStartCoverRange;
             clone.Steps = Steps;
             clone.Shape = Shape;
             // Written to the field so that no setter runs. Assigning it last lets the Shape and
@@ -405,7 +414,7 @@ namespace Drawables
             shaft.EndScale = (Vector3)serializeBag[EndScaleKey];
             shaft.Steps = (int)serializeBag[StepsKey];
             // The shape is forced to Guide while the remaining settings are applied. The real
-            // shape is assigned last, and that assignment always rebuilds.
+            // shape is assigned last, and rebuilt with the saved BVH setting.
             shaft._shapeType = ShapeType.Guide;
             shaft._useBvhCollision = (bool)serializeBag[UseBvhCollisionKey];
             shaft.RampStartCover = (bool)serializeBag[RampStartCoverKey];
@@ -425,9 +434,11 @@ namespace Drawables
             shaft.ID = IDGenerator.FixID(ref id, shaft);
             sceneRoots.WorldRoot.AddChild(shaft);
 
-            // This assignment triggers the final rebuild. Through TraceShaftRebuild it also leaves
-            // UseBvhCollision false, whatever the bag held.
-            shaft.Shape = (ShapeType)serializeBag[ShapeKey];
+            // The final rebuild, with the real shape and the BVH setting the bag held.
+            shaft._shapeType = (ShapeType)serializeBag[ShapeKey];
+            shaft._useBvhCollision = (bool)serializeBag[UseBvhCollisionKey];
+            shaft.Rebuild = true;
+            shaft.Initialize();
             return shaft;
         }
 
@@ -600,10 +611,10 @@ namespace Drawables
 
                     Vector2 V1 = vtx[topLeftIndex].TextureCoordinate0;
                     Vector2 V2 = vtx[topRightIndex].TextureCoordinate0;
-                    Vector2 V3 = vtx[bottomLeftIndex].TextureCoordinate0;
+                    Vector2 V3 = vtx[bottomRightIndex].TextureCoordinate0;
 
                     //Here we compute our Tangent basis to map the normals into world space
-                    PolyHelper.ComputeFaceTBN(TR.Position, TL.Position, BR.Position, V3, V1, V2, ref T, ref B, ref N);
+                    PolyHelper.ComputeFaceTBN(TR.Position, TL.Position, BR.Position, V2, V1, V3, ref T, ref B, ref N);
 
                     vtx[vi + seg].Normal = N;
                     vtx[vi + seg].Tangent = T;
@@ -789,9 +800,10 @@ namespace Drawables
 
             float angleStep = (float)Math.PI / 4;
 
-            // The loop variable is an integer stepped by 2 up to 2π, so it takes 0, 2, 4 and 6.
-            // Times π/4, that gives a 4-point unit profile at 0, 90, 180 and 270 degrees.
-            for (int angle = 0; angle <= Math.PI * 2; angle += 2)
+            // The loop variable is an integer stepped by 2 up to 8, so it takes 0, 2, 4, 6 and 8.
+            // Times π/4, that gives a unit profile at 0, 90, 180 and 270 degrees that ends on its
+            // first point again, so the tube is closed.
+            for (int angle = 0; angle <= 8; angle += 2)
             {
                 var newAngle = angle * angleStep;
                 float x = 1.0f * (float)Math.Cos(newAngle);
@@ -807,6 +819,7 @@ namespace Drawables
             var vertices = new List<ShaftVertexFormat>();
 
             this.numPrimitives = 0;
+            this.numVertices = 0;
 
             angleStep = (float)Math.PI * 2 / 6;
 
@@ -835,8 +848,8 @@ namespace Drawables
                     }
                 }
 
-                // Triangles per wire are (profile points − 1) × (rings − 1) × 2. With 4 points and
-                // 51 rings, that is 300 triangles and 900 indices.
+                // Triangles per wire are (profile points − 1) × (rings − 1) × 2. With 5 points and
+                // 51 rings, that is 400 triangles and 1200 indices.
                 int pcount = (circle.Count - 1) * (res.Keys.Count - 1) * 2;
                 numPrimitives += pcount;
 
@@ -845,7 +858,6 @@ namespace Drawables
                 int[] indexbuf = new int[idxcount];     // 6 vertices per segment -> prev_idx to idx -> 2 triangles in a quad-like structure
 
                 BuildGeometry(res, vtx, indexbuf, vertices);
-                // numVertices is only added to and is not reset in this method.
                 numVertices += circle.Count * res.Keys.Count;
 
                 indices.AddRange(indexbuf);
@@ -1038,6 +1050,7 @@ namespace Drawables
 
 
             this.numPrimitives = 0;
+            this.numVertices = 0;
 
             var offset = Vector3.Zero;
             Dictionary<int, List<Vector3>> res = ObjectHelper.ExtrudePointsAlongCurve(CreationNormal, circle, curveX, curveY, curveZ, (curveX).Keys.Count * Steps, Matrix.Identity, StartScale, EndScale, _useWorldCreationNormal, offset);
@@ -1176,7 +1189,7 @@ namespace Drawables
         }
 
         /// <summary>
-        /// Builds a guide from a square profile, or a rubber band from the round 4-point profile.
+        /// Builds a guide from a square profile, or a rubber band from the round profile.
         /// It works on clones of the curves so the stored keys are never changed.
         /// </summary>
         public void BuildGuide(bool isRubber = false)
@@ -1194,7 +1207,7 @@ namespace Drawables
             {
                 float angleStep = (float)Math.PI / 4;
 
-                for (int angle = 0; angle <= Math.PI * 2; angle += 2)
+                for (int angle = 0; angle <= 8; angle += 2)
                 {
                     var newAngle = angle * angleStep;
                     float x = 1.0f * (float)Math.Cos(newAngle);
@@ -1295,6 +1308,7 @@ namespace Drawables
             var vertices = new List<ShaftVertexFormat>();
 
             this.numPrimitives = 0;
+            this.numVertices = 0;
 
             var offset = Vector3.Zero;
             Dictionary<int, List<Vector3>> res = ObjectHelper.ExtrudePointsAlongCurve(CreationNormal, circle, _curveX, _curveY, _curveZ, _curveX.Keys.Count * Steps, Matrix.Identity, StartScale, EndScale, _useWorldCreationNormal, offset);

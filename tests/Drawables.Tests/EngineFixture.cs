@@ -99,6 +99,27 @@ namespace Drawables.Tests
             }
         }
 
+        /// <summary>
+        /// The edit's rebuild throws; another thread can then take each lock at once.
+        /// </summary>
+        public static void AssertFailedRebuildFreesTheLocks(Action edit)
+        {
+            Assert.ThrowsAny<ArgumentOutOfRangeException>(edit);
+            foreach (var mutex in new[] { VTLock._mutexBulletThread, VTLock._mutexUpdateThread, VTLock._mutexPageFlip })
+            {
+                bool free = false;
+                var other = new Thread(() =>
+                {
+                    free = mutex.WaitOne(0);
+                    if (free)
+                        mutex.ReleaseMutex();
+                });
+                other.Start();
+                other.Join();
+                Assert.True(free);
+            }
+        }
+
         public static Microsoft.Xna.Framework.Graphics.ModelMeshPartCollection Parts(CustomModel model)
         {
             return model.ModelData.Model.Meshes.Single().MeshParts;

@@ -28,7 +28,9 @@ namespace Drawables.Tests
 
         private static Shaft RestoredShaft()
         {
-            Build.Shaft(Shaft.ShapeType.Guide, Build.FourPoints).SerializeOjects(out var bag, out _);
+            var saved = Build.Shaft(Shaft.ShapeType.Guide, Build.FourPoints);
+            saved.UseBvhCollision = false;
+            saved.SerializeOjects(out var bag, out _);
             return (Shaft)new Shaft().CreateObject(bag, GameCore.ResourceManager, new SceneRoots { WorldRoot = new SceneNode() });
         }
 
@@ -116,6 +118,31 @@ namespace Drawables.Tests
             finally
             {
                 edit.EndEdit(editor);
+            }
+        }
+
+        [Fact]
+        public void AModelWithoutPointsIsEditedWithNothingToDraw()
+        {
+            var peg = new Peg();
+            peg.Initialize();
+            var editor = new SpecEditor();
+            var edit = peg.GetEditModifier();
+
+            edit.BeginEdit(editor);
+            try
+            {
+                Assert.Empty(Spheres(peg));
+                // Frames are drawn with the edit in the scene, and the game still answers.
+                Thread.Sleep(100);
+                var deviceCall = new Thread(() => new RenderTarget2D(GameCore.Game.GraphicsDevice, 4, 4).Dispose()) { IsBackground = true };
+                deviceCall.Start();
+                Assert.True(deviceCall.Join(5000));
+            }
+            finally
+            {
+                edit.EndEdit(editor);
+                peg.Dispose();
             }
         }
 

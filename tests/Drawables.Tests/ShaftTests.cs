@@ -18,18 +18,24 @@ namespace Drawables.Tests
 
         private static readonly Vector3[] Straight = { Vector3.Zero, Vector3.UnitX, 2 * Vector3.UnitX, 3 * Vector3.UnitX };
 
+        private static void AssertNear(Vector3 expected, Vector3 actual)
+        {
+            Assert.True(Vector3.Distance(expected, actual) < 1e-4f, $"expected {expected}, got {actual}");
+        }
+
         private static void AssertCentred(BoundingBox box)
         {
             Assert.True(Vector3.Distance(Vector3.Zero, (box.Min + box.Max) / 2) < 1e-4f);
         }
 
-        // Vertices per profile: square guide 4 points, ramp 10, rubber band 4 along 10 keys
-        // (two added per span), wire ramp six 4-point wires plus two cross rings.
+        // Vertices per profile: square guide 4 points, ramp 10, rubber band 5 (the round profile
+        // ends on its first point) along 10 keys (two added per span), wire ramp six 5-point wires
+        // plus two cross rings.
         [Theory]
         [InlineData(Shaft.ShapeType.Guide, 3 * 39 * 6)]
         [InlineData(Shaft.ShapeType.Ramp, 9 * 39 * 6)]
-        [InlineData(Shaft.ShapeType.RubberBand, 3 * 99 * 6)]
-        [InlineData(Shaft.ShapeType.WireRamp, 6 * 40 * 4 + 2 * 180 * 4)]
+        [InlineData(Shaft.ShapeType.RubberBand, 4 * 99 * 6)]
+        [InlineData(Shaft.ShapeType.WireRamp, 6 * 40 * 5 + 2 * 180 * 5)]
         public void EachShapeBuildsBuffersPartsAndBvhCollision(Shaft.ShapeType shape, int vertexCount)
         {
             var shaft = Build.Shaft(shape, Build.FourPoints);
@@ -70,11 +76,13 @@ namespace Drawables.Tests
             var wireRamp = Build.Shaft(Shaft.ShapeType.WireRamp, Straight);
 
             var vertices = wireRamp.ModelData.TriangleIndexVertexArrays[0][0].Vertices;
-            int perWire = 4 * 4 * wireRamp.Steps;
+            int perWire = 5 * 4 * wireRamp.Steps;
             var starts = Enumerable.Range(0, 6).Select(w => vertices.Skip(w * perWire).Take(4).Aggregate(Vector3.Zero, (a, b) => a + b) / 4).ToList();
             for (int i = 0; i < 6; i++)
                 for (int j = i + 1; j < 6; j++)
                     Assert.True(Vector3.Distance(starts[i], starts[j]) > 0.5f, $"wires {i} and {j} overlap");
+            // Each wire's ring closes on its first point.
+            AssertNear(vertices[0], vertices[4]);
         }
 
         public static TheoryData<string, object> Settings => new TheoryData<string, object>
@@ -110,11 +118,15 @@ namespace Drawables.Tests
         }
 
         [Fact]
-        public void RebuildWaitsForTheLocks()
+        public void RebuildWaitsForTheLocksAndFreesThemWhenItFails()
         {
             var shaft = Guide();
 
             Build.AssertWaitsForPageFlip(() => shaft.StartScale = new Vector3(2));
+
+            // More points than keys: the rebuild throws.
+            shaft.Vertices.AddRange(new Vector3[5]);
+            Build.AssertFailedRebuildFreesTheLocks(() => shaft.EndScale = new Vector3(2));
         }
 
         [Fact]
@@ -179,6 +191,11 @@ namespace Drawables.Tests
             Assert.Equal(Build.Parts(shaft)[0].VertexBuffer.VertexCount, Build.Parts(first)[0].VertexBuffer.VertexCount);
             Assert.Equal(shaft.ModelData.MeshBoundingBox, first.ModelData.MeshBoundingBox);
             Assert.NotEqual(first.ID, second.ID);
+
+            Assert.True(Guide().SerializeOjects(out bag, out _));
+            var withBvh = Restore(bag, roots);
+            Assert.True(withBvh.UseBvhCollision);
+            Assert.Single(withBvh.BulletCollide);
         }
 
         [Fact]
@@ -193,12 +210,20 @@ namespace Drawables.Tests
             var shaft = Build.Shaft(Shaft.ShapeType.RubberBand, Build.FourPoints);
             shaft.Name = "band";
             shaft.EndScale = new Vector3(2);
+            shaft.WireScale = new Vector3(3);
+            shaft.RampStartCover = true;
+            shaft.RampStartCoverOffset = 0.2f;
+            shaft.RampStartCoverRange = 0.6f;
 
             var clone = (Shaft)shaft.Clone();
 
             Assert.Equal("bandCLONE_NAME_SUFFIX", clone.Name);
             Assert.Equal(Shaft.ShapeType.RubberBand, clone.Shape);
             Assert.Equal(new Vector3(2), clone.EndScale);
+            Assert.Equal(new Vector3(3), clone.WireScale);
+            Assert.True(clone.RampStartCover);
+            Assert.Equal(0.2f, clone.RampStartCoverOffset);
+            Assert.Equal(0.6f, clone.RampStartCoverRange);
             Assert.Equal(shaft.CurveX.Keys.Select(k => k.Value), clone.CurveX.Keys.Select(k => k.Value));
             Assert.Equal(Build.Parts(shaft)[0].VertexBuffer.VertexCount, Build.Parts(clone)[0].VertexBuffer.VertexCount);
             Assert.Equal(shaft.ModelData.MeshBoundingBox, clone.ModelData.MeshBoundingBox);
