@@ -257,15 +257,22 @@ namespace Drawables
 			var bulletLock = VTLock._mutexBulletThread.WaitOne();
 			var updateLock = VTLock._mutexUpdateThread.WaitOne();
 			var drawLock = VTLock._mutexPageFlip.WaitOne();
-			Rebuild = true;
-			// Every geometry edit turns BVH collision off, so a peg that used it falls back to the
-			// simpler collision after any property change.
-			UseBvhCollision = false;
-			Initialize();
-			
-			VTLock._mutexBulletThread.ReleaseMutex();
-			VTLock._mutexUpdateThread.ReleaseMutex();
-			VTLock._mutexPageFlip.ReleaseMutex();
+			try
+			{
+				Rebuild = true;
+				// Every geometry edit turns BVH collision off, so a peg that used it falls back to
+				// the simpler collision after any property change. The field is written, so the
+				// rebuild of a linked copy does not send its cleared flag back to the others.
+				_useBvhCollision = false;
+				Initialize();
+			}
+			finally
+			{
+				// Released also when the rebuild throws, so the other threads are not blocked.
+				VTLock._mutexBulletThread.ReleaseMutex();
+				VTLock._mutexUpdateThread.ReleaseMutex();
+				VTLock._mutexPageFlip.ReleaseMutex();
+			}
 		}
 
 		[XmlIgnore]
@@ -314,7 +321,7 @@ namespace Drawables
 			ShapeDefinitions = new List<ShapeDefinition>();
 			_children = new List<Peg>();
 			// The handler is attached to a static event, so every Peg created is notified of any
-			// shape definition change, not only changes to its own list.
+			// shape definition change, not only changes to its own list, until it is disposed.
 			ShapeDefinition.PopertyChangedDelegate eventer = new ShapeDefinition.PopertyChangedDelegate(ShapeDefinitionPropertyChanged);
 			ShapeDefinition.PropertyChanged += eventer;
 
@@ -406,6 +413,15 @@ namespace Drawables
 		public override void Dispose()
 		{
 			base.Dispose();
+			ShapeDefinition.PropertyChanged -= ShapeDefinitionPropertyChanged;
+			// A disposed linked copy leaves its parent's list and hands its own copies to that
+			// parent, so later edits neither rebuild it nor miss them.
+			if (_reference != null)
+			{
+				_reference._children.Remove(this);
+				foreach (var child in _children)
+					child.AttachTo(_reference);
+			}
 
 			if (GpuVertexBuffer != null)
 			{

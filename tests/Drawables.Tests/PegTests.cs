@@ -104,11 +104,16 @@ namespace Drawables.Tests
         }
 
         [Fact]
-        public void RebuildWaitsForTheLocks()
+        public void RebuildWaitsForTheLocksAndFreesThemWhenItFails()
         {
             var peg = Peg();
 
             Build.AssertWaitsForPageFlip(() => peg.Radius = 0.5f);
+
+            // A point without a curve key: the rebuild throws.
+            peg.Vertices.Add(Vector3.Zero);
+            Build.AssertFailedRebuildFreesTheLocks(() => peg.Radius = 0.6f);
+            peg.Dispose();
         }
 
         [Fact]
@@ -143,6 +148,18 @@ namespace Drawables.Tests
             Assert.Same(source.ShapeDefinitions, linked.ShapeDefinitions);
             Assert.NotSame(source.ShapeDefinitions[0], independent.ShapeDefinitions[0]);
             Assert.Equal(ShapeDefinition.ShapeType.Nut, independent.ShapeDefinitions[0].Shape);
+
+            // The copies' rebuilds leave the edited peg's BVH setting as it was set.
+            source.UseBvhCollision = true;
+            Assert.True(source.UseBvhCollision);
+
+            // A disposed copy is left alone; its own copy still follows the source.
+            var data = linked.ModelData;
+            linked.Dispose();
+            source.Segments = 12;
+            Assert.Same(data, linked.ModelData);
+            Assert.Equal(12, linkedOfLinked.Segments);
+            Assert.Equal(4 * 12 + 168, VertexCount(linkedOfLinked));
         }
 
         [Fact]
@@ -164,6 +181,12 @@ namespace Drawables.Tests
 
             Assert.Same(definition, changed);
             Assert.Equal(PegVertices + 120, VertexCount(peg));
+
+            // A disposed peg is no longer rebuilt by any definition's change.
+            var data = peg.ModelData;
+            peg.Dispose();
+            Peg(ShapeDefinition.ShapeType.Nut).ShapeDefinitions[0].Offset = 0.2f;
+            Assert.Same(data, peg.ModelData);
         }
 
         private static Peg Restore(SerializableDictionary<object, object> bag, SceneRoots roots)
