@@ -69,12 +69,19 @@ namespace Drawables
 			Interfaces.VTLock._mutexBulletThread.WaitOne();
 			Interfaces.VTLock._mutexUpdateThread.WaitOne();
 			Interfaces.VTLock._mutexPageFlip.WaitOne();
-			Rebuild = AssemblyLoading.EmbeddedPayloadOne.GetInt(1616) != 0;
-			UseBvhCollision = AssemblyLoading.EmbeddedPayloadOne.GetInt(1620) != 0;
-			Initialize();
-			Interfaces.VTLock._mutexBulletThread.ReleaseMutex();
-			Interfaces.VTLock._mutexUpdateThread.ReleaseMutex();
-			Interfaces.VTLock._mutexPageFlip.ReleaseMutex();
+			try
+			{
+				Rebuild = AssemblyLoading.EmbeddedPayloadOne.GetInt(1616) != 0;
+				UseBvhCollision = AssemblyLoading.EmbeddedPayloadOne.GetInt(1620) != 0;
+				Initialize();
+			}
+			finally
+			{
+				// Released also when the rebuild throws, so the other threads are not blocked.
+				Interfaces.VTLock._mutexBulletThread.ReleaseMutex();
+				Interfaces.VTLock._mutexUpdateThread.ReleaseMutex();
+				Interfaces.VTLock._mutexPageFlip.ReleaseMutex();
+			}
 		}
 
 		[System.Xml.Serialization.XmlIgnore]
@@ -112,29 +119,35 @@ namespace Drawables
 		protected override void Init(Microsoft.Xna.Framework.Graphics.GraphicsDevice device)
 		{
 			Interfaces.VTLock._mutexPageFlip.WaitOne();
-			base.Init(device);
-			// The vertex declaration and device are shared by all custom models and created only
-			// by the first one initialised.
-			if (CustomModel._vertexDecl == null)
+			try
 			{
-				CustomModel._device = device;
-				CustomModel._vertexDecl = new Microsoft.Xna.Framework.Graphics.VertexDeclaration(PinballShared.ShaftVertexFormat.VertexDeclaration.GetVertexElements());
-			}
-
-			// Geometry is built on first use or when Rebuild is set; otherwise the existing
-			// buffers are reused.
-			if ((GpuVertexBuffer == null) || Rebuild)
-			{
+				base.Init(device);
+				// The vertex declaration and device are shared by all custom models and created only
+				// by the first one initialised.
+				if (CustomModel._vertexDecl == null)
 				{
-					BuildPolyMesh();
+					CustomModel._device = device;
+					CustomModel._vertexDecl = new Microsoft.Xna.Framework.Graphics.VertexDeclaration(PinballShared.ShaftVertexFormat.VertexDeclaration.GetVertexElements());
 				}
-			}
 
-			SetupModelData();
-			SetupLocalBoneTransforms();
-			modelData.MeshBoundingBox = _cullingBox;
-			BindModel(modelData);
-			Interfaces.VTLock._mutexPageFlip.ReleaseMutex();
+				// Geometry is built on first use or when Rebuild is set; otherwise the existing
+				// buffers are reused.
+				if ((GpuVertexBuffer == null) || Rebuild)
+				{
+					{
+						BuildPolyMesh();
+					}
+				}
+
+				SetupModelData();
+				SetupLocalBoneTransforms();
+				modelData.MeshBoundingBox = _cullingBox;
+				BindModel(modelData);
+			}
+			finally
+			{
+				Interfaces.VTLock._mutexPageFlip.ReleaseMutex();
+			}
 		}
 
 		public override object Clone()
@@ -626,7 +639,7 @@ namespace Drawables
 				Microsoft.Xna.Framework.Vector2 uv0 = _vtx[indexCoordsList[i]].TextureCoordinate0;
 				Microsoft.Xna.Framework.Vector2 uv1 = _vtx[indexCoordsList[i + AssemblyLoading.EmbeddedPayloadOne.GetInt(1792)]].TextureCoordinate0;
 				Microsoft.Xna.Framework.Vector2 uv2 = _vtx[indexCoordsList[i + AssemblyLoading.EmbeddedPayloadOne.GetInt(1796)]].TextureCoordinate0;
-				EngineCoreData.Tools.PolyHelper.ComputeFaceTBN(v1, v0, v2, uv2, uv0, uv1, ref tangent, ref biTangent, ref normal);
+				EngineCoreData.Tools.PolyHelper.ComputeFaceTBN(v1, v0, v2, uv1, uv0, uv2, ref tangent, ref biTangent, ref normal);
 				// All corners of the triangle receive the face's basis. A vertex shared by several
 				// triangles keeps the last one written, which is consistent here only because the
 				// surface is flat.
@@ -639,8 +652,9 @@ namespace Drawables
 			}
 
 			// Until extrusion adds more, the primitive count is the number of triangles from ear
-			// cutting.
+			// cutting and the vertex count that of the cap.
 			numPrimitives = polygon2d.NumberOfPolygons;
+			numVertices = _vtx.Length;
 			SubObjectsParts.Clear();
 			// The cap is part zero and starts at index and vertex offset taken from stored
 			// constants; its index count and vertex count describe only the flat surface.
