@@ -42,54 +42,54 @@ namespace Drawables {
             List<Vector3> points = new List<Vector3>();
             // Every radial value starts at 0.0085 times radiusScale, while the heights run from
             // 0.022 to 0.030 times heightScale.
-            float vPBn = 0.0085f * radiusScale;
-            float vPBm = 0.0220f * heightScale;
-            float vPBp = 0.0085f * radiusScale;
-            float vPBo = 0.030f * heightScale;
-            float vPBj = 0.0085f * radiusScale;
-            float vPBk = 0.0265f * heightScale;
-            float vPBa = 0.0085f * radiusScale;
-            float vPBb = 0.0300f * heightScale;
-            // This captures the unbevelled radius before the top bevel inset below shrinks vPBp,
+            float firstRadius = 0.0085f * radiusScale;
+            float firstHeight = 0.0220f * heightScale;
+            float secondRadius = 0.0085f * radiusScale;
+            float secondHeight = 0.030f * heightScale;
+            float thirdRadius = 0.0085f * radiusScale;
+            float thirdHeight = 0.0265f * heightScale;
+            float fourthRadius = 0.0085f * radiusScale;
+            float fourthHeight = 0.0300f * heightScale;
+            // This captures the unbevelled radius before the top bevel inset below shrinks secondRadius,
             // so the wedge nub keeps the full radius.
-            float vPBz = vPBp;
-            float vPCa = vPBz * wedgeRadiusScale;
+            float nubRadius = secondRadius;
+            float nubInnerRadius = nubRadius * wedgeRadiusScale;
             // The nub sits at a fraction of the lowest height. With the defaults this is 0.022 *
             // 0.7 = 0.0154.
-            float vPCc = vPBm * wedgeOffset;
+            float nubHeight = firstHeight * wedgeOffset;
             List<Vector3> wedgeNub = new List<Vector3>();
-            wedgeNub.Add(new Vector3(vPBz, vPCc, 0.00f));
+            wedgeNub.Add(new Vector3(nubRadius, nubHeight, 0.00f));
             // The two middle nub points drop by 0.001 * wedgeHeightScale (0.0002 by default) and
             // span Z from -0.0085 to 0.0085. The last point drops twice that.
-            wedgeNub.Add(new Vector3(vPCa, vPCc - wedgeHeightScale * 0.00100f, -0.00850f));
-            wedgeNub.Add(new Vector3(vPCa, vPCc - wedgeHeightScale * 0.00100f, 0.00850f));
-            wedgeNub.Add(new Vector3(vPBz, vPCc - wedgeHeightScale * 0.00200f, 0.00f));
-            // bottomRadius is saved here because the bevel inset below changes vPBp.
-            var bottomRadius = vPBp;
-            var topRadius = vPBo * topBevelOffset;
+            wedgeNub.Add(new Vector3(nubInnerRadius, nubHeight - wedgeHeightScale * 0.00100f, -0.00850f));
+            wedgeNub.Add(new Vector3(nubInnerRadius, nubHeight - wedgeHeightScale * 0.00100f, 0.00850f));
+            wedgeNub.Add(new Vector3(nubRadius, nubHeight - wedgeHeightScale * 0.00200f, 0.00f));
+            // bottomRadius is saved here because the bevel inset below changes secondRadius.
+            var bottomRadius = secondRadius;
+            var topRadius = secondHeight * topBevelOffset;
             if (hasTopBevel) {
                 // With the default inset of 0.8, the second point's radius becomes 0.0085 * 0.8 =
                 // 0.0068.
-                vPBp *= topBevelInset;
+                secondRadius *= topBevelInset;
             }
             if (shapeOrientation == ShapeOrientation.XY) {
                 if (hasTopBevel) {
-                    points.AddRange(new[]{new Vector3(vPBn, vPBm, 0.00f),
-                                              new Vector3(vPBp, vPBo, 0.00f),
+                    points.AddRange(new[]{new Vector3(firstRadius, firstHeight, 0.00f),
+                                              new Vector3(secondRadius, secondHeight, 0.00f),
                                               new Vector3(bottomRadius, topRadius, 0.00f),
-                                              new Vector3(vPBj, vPBk, 0.00f),
-                                              new Vector3(vPBa, vPBb, 0.00f)});
+                                              new Vector3(thirdRadius, thirdHeight, 0.00f),
+                                              new Vector3(fourthRadius, fourthHeight, 0.00f)});
                 }
                 else {
-                    points.AddRange(new[]{new Vector3(vPBn, vPBm, 0.00f),
-                                              new Vector3(vPBp, vPBo, 0.00f),
-                                              new Vector3(vPBj, vPBk, 0.00f),
-                                              new Vector3(vPBa, vPBb, 0.00f)});
+                    points.AddRange(new[]{new Vector3(firstRadius, firstHeight, 0.00f),
+                                              new Vector3(secondRadius, secondHeight, 0.00f),
+                                              new Vector3(thirdRadius, thirdHeight, 0.00f),
+                                              new Vector3(fourthRadius, fourthHeight, 0.00f)});
                 }
                 if (hasWedge) {
                     if (hasTopBevel) {
                         // The nub is inserted after the third point when bevelled and after the
-                        // second otherwise. Either way it lands directly after the point at vPBo.
+                        // second otherwise. Either way it lands directly after the point at secondHeight.
                         points.InsertRange(3, wedgeNub);
                     }
                     else {
@@ -99,17 +99,17 @@ namespace Drawables {
             }
             else if (shapeOrientation == ShapeOrientation.ZX) {
                 if (hasTopBevel) {
-                    points.AddRange(new[]{new Vector3(vPBn, 0.00f, vPBm),
-                                              new Vector3(vPBp, 0.00f, vPBo),
+                    points.AddRange(new[]{new Vector3(firstRadius, 0.00f, firstHeight),
+                                              new Vector3(secondRadius, 0.00f, secondHeight),
                                               new Vector3(bottomRadius, 0.00f, topRadius),
-                                              new Vector3(vPBj, 0.00f, vPBk),
-                                              new Vector3(vPBa, 0.00f, vPBb)});
+                                              new Vector3(thirdRadius, 0.00f, thirdHeight),
+                                              new Vector3(fourthRadius, 0.00f, fourthHeight)});
                 }
                 else {
-                    points.AddRange(new[]{new Vector3(vPBn, 0.00f, vPBm),
-                                              new Vector3(vPBp, 0.00f, vPBo),
-                                              new Vector3(vPBj, 0.00f, vPBk),
-                                              new Vector3(vPBa, 0.00f, vPBb)});
+                    points.AddRange(new[]{new Vector3(firstRadius, 0.00f, firstHeight),
+                                              new Vector3(secondRadius, 0.00f, secondHeight),
+                                              new Vector3(thirdRadius, 0.00f, thirdHeight),
+                                              new Vector3(fourthRadius, 0.00f, fourthHeight)});
                 }
             }
             for (int i = 0; i < points.Count; i += 1)
@@ -125,20 +125,20 @@ namespace Drawables {
         /// </summary>
         public static Shape CreateNutShape(Matrix transform, float radiusScale = 1.0f, float heightScale = 1.0f, ShapeOrientation shapeOrientation = ShapeOrientation.XY) {
             List<Vector3> points = new List<Vector3>();
-            var puB = 0.0085f * radiusScale * 1.0f;
-            var puC = 0.0300f * heightScale * 1.0f;
-            var puH = 0.0085f * radiusScale * 1.0f;
-            var puI = 0.0350f * heightScale * 1.0f;
-            var puN = 0.0085f * radiusScale * 1.0f;
-            var puO = 0.0400f * heightScale * 1.0f;
+            var firstRadius = 0.0085f * radiusScale;
+            var firstHeight = 0.0300f * heightScale;
+            var secondRadius = 0.0085f * radiusScale;
+            var secondHeight = 0.0350f * heightScale;
+            var thirdRadius = 0.0085f * radiusScale;
+            var thirdHeight = 0.0400f * heightScale;
             // Orientations other than XY and ZX leave the list empty, and the returned Shape then
             // has no points.
             if (shapeOrientation == ShapeOrientation.XY) {
                 // The outline is symmetric about zero height and repeats its first point to close
                 // the loop. With the defaults the heights are ±0.030, ±0.035 and ±0.040.
                 points.AddRange(new[]{
-                    new Vector3(puB,puC,0.00f), new Vector3(puH,puI,0.00f), new Vector3(puN,puO,0.00f),
-                    new Vector3(puN,-puO,0.00f),new Vector3(puH,-puI,0.00f),new Vector3(puB,-puC,0.00f), new Vector3(puB,puC,0.00f)});
+                    new Vector3(firstRadius,firstHeight,0.00f), new Vector3(secondRadius,secondHeight,0.00f), new Vector3(thirdRadius,thirdHeight,0.00f),
+                    new Vector3(thirdRadius,-thirdHeight,0.00f),new Vector3(secondRadius,-secondHeight,0.00f),new Vector3(firstRadius,-firstHeight,0.00f), new Vector3(firstRadius,firstHeight,0.00f)});
                 for (int i = 0; i < points.Count; i++)
                 {
                     // Every point gets the transform here, so the profile is placed before it is
@@ -149,13 +149,13 @@ namespace Drawables {
             else if (shapeOrientation == ShapeOrientation.ZX)
             {
                 points.AddRange(new[]{
-                    new Vector3(puB,0.00f,puC),
-                    new Vector3(puH,0.00f,puI),
-                    new Vector3(puN,0.00f,puO),
-                    new Vector3(puN,0.00f,-puO),
-                    new Vector3(puH,0.00f,-puI),
-                    new Vector3(puB,0.00f,-puC),
-                    new Vector3(puB,0.00f,puC)});
+                    new Vector3(firstRadius,0.00f,firstHeight),
+                    new Vector3(secondRadius,0.00f,secondHeight),
+                    new Vector3(thirdRadius,0.00f,thirdHeight),
+                    new Vector3(thirdRadius,0.00f,-thirdHeight),
+                    new Vector3(secondRadius,0.00f,-secondHeight),
+                    new Vector3(firstRadius,0.00f,-firstHeight),
+                    new Vector3(firstRadius,0.00f,firstHeight)});
                 for (int i = 0; i < points.Count; i++)
                 {
                     points[i] = Vector3.Transform(points[i], transform);
@@ -170,17 +170,17 @@ namespace Drawables {
         /// </summary>
         public static Shape CreateSpacerShape(Matrix transform, float radiusScale = 1.0f, float heightScale = 1.0f, ShapeOrientation shapeOrientation = ShapeOrientation.XY) {
             List<Vector3> points = new List<Vector3>();
-            var puE = 0.0085f * radiusScale * 1.0f;
-            var puF = 0.018f * heightScale * 1.0f;
-            var puK = 0.0085f * radiusScale * 1.0f;
-            var puL = 0.0300f * heightScale * 1.0f;
+            var firstRadius = 0.0085f * radiusScale;
+            var firstHeight = 0.018f * heightScale;
+            var secondRadius = 0.0085f * radiusScale;
+            var secondHeight = 0.0300f * heightScale;
             // As with the nut, orientations other than XY and ZX produce an empty point list.
             if (shapeOrientation == ShapeOrientation.XY) {
                 // This is a closed loop of four distinct points, with the first repeated at the
                 // end. With the defaults the heights are ±0.018 and ±0.030 at a radius of 0.0085.
                 points.AddRange(new[]{
-                    new Vector3(puE, puF, 0.00f), new Vector3(puK, puL, 0.00f), new Vector3(puK, -puL, 0.00f),
-                    new Vector3(puE, -puF, 0.00f), new Vector3(puE, puF, 0.00f)});
+                    new Vector3(firstRadius, firstHeight, 0.00f), new Vector3(secondRadius, secondHeight, 0.00f), new Vector3(secondRadius, -secondHeight, 0.00f),
+                    new Vector3(firstRadius, -firstHeight, 0.00f), new Vector3(firstRadius, firstHeight, 0.00f)});
                 for (int i = 0; i < points.Count; i++)
                 {
                     points[i] = Vector3.Transform(points[i], transform);
@@ -189,11 +189,11 @@ namespace Drawables {
             else if (shapeOrientation == ShapeOrientation.ZX)
             {
                 points.AddRange(new[]{
-                    new Vector3(puE, 0.00f, puF),
-                    new Vector3(puK, 0.00f, puL),
-                    new Vector3(puK, 0.00f, -puL),
-                    new Vector3(puE, 0.00f, -puF),
-                    new Vector3(puE, 0.00f, puF)});
+                    new Vector3(firstRadius, 0.00f, firstHeight),
+                    new Vector3(secondRadius, 0.00f, secondHeight),
+                    new Vector3(secondRadius, 0.00f, -secondHeight),
+                    new Vector3(firstRadius, 0.00f, -firstHeight),
+                    new Vector3(firstRadius, 0.00f, firstHeight)});
                 for (int i = 0; i < points.Count; i++)
                 {
                     points[i] = Vector3.Transform(points[i], transform);
