@@ -80,8 +80,6 @@ namespace Drawables {
 			var res = ExtrudePointsAlongCurve(Vector3.Up, pointList, curveX, curveY, curveZ, steps, startRotation, Vector3.One, Vector3.One, optimize, shapeoffset, curveStart, curveEnd, transformpoints);
 			var extruded = new ShaftVertexFormat[res.Count * pointList.Count];
 
-			var parts = new List<Vector3>();
-
 			foreach (var i in res.Keys) {
 				var pos = i * pointList.Count;
 				var offset = 0;
@@ -89,7 +87,6 @@ namespace Drawables {
 
 					extruded[pos + offset] = new ShaftVertexFormat(v, Vector3.One, Vector2.Zero);
 					offset += 1;
-					parts.Add(v);
 				}
 			}
 
@@ -108,7 +105,7 @@ namespace Drawables {
 
 			currentVertices.AddRange(extruded);
 
-			subParts.Add(new SubObjectInfo(0, indexBufList.Count - totalnewIndices, totalnewIndices, extruded.Length, totalnewPrims, extruded.ToList().Select(x => x.Position).ToList(), indexbuf.ToList(), extruded.Select(x => x.Position).ToList() ));
+			subParts.Add(new SubObjectInfo(0, indexBufList.Count - totalnewIndices, totalnewIndices, extruded.Length, totalnewPrims, extruded.Select(x => x.Position).ToList(), indexbuf.ToList(), extruded.Select(x => x.Position).ToList() ));
 
 
 		}
@@ -137,8 +134,6 @@ namespace Drawables {
 			var extruded = new ShaftVertexFormat[res.Count * shape.Points.Count];
 
 
-			var parts = new List<Vector3>();
-
 			foreach (var i in res.Keys) {
 				var pos = i * shape.Points.Count;
 				var offset = 0;
@@ -146,7 +141,6 @@ namespace Drawables {
 					
 					extruded[pos + offset] = new ShaftVertexFormat(v, Vector3.One, Vector2.Zero);
 					offset += 1;
-					parts.Add(v);
 				}
 			}
 		
@@ -165,7 +159,7 @@ namespace Drawables {
 				numVertices += (shape.Points.Count * res.Keys.Count);
 				currentVertices.AddRange(extruded);
 				
-				subParts.Add(new SubObjectInfo(0, indexBufList.Count, totalnewIndices, extruded.Length, totalnewPrims, extruded.ToList().Select(x => x.Position).ToList(), indexbuf.ToList(), currentVertices.Select(x=>x.Position).ToList()));
+				subParts.Add(new SubObjectInfo(0, indexBufList.Count, totalnewIndices, extruded.Length, totalnewPrims, extruded.Select(x => x.Position).ToList(), indexbuf.ToList(), currentVertices.Select(x=>x.Position).ToList()));
 
 				indexBufList.AddRange(indexbuf);
 			} else {
@@ -198,15 +192,15 @@ namespace Drawables {
 		/// </summary>
 		public static void ImportNativeMesh(string path, ref int numPrimitives, ref int numVertices, ref int totalIndices, ref List<ShaftVertexFormat> currentVertices, ref List<int> indexBufList, ref List<SubObjectInfo> subParts, float widthScale, float heightScale, float offset) {
 
-			var msh = new Interfaces.DataDescription();
-			msh.ModelFilePath = path;
-			var res = new CoreAnimatedModel(path, msh, EngineCoreData.GameCore.ResourceManager);
-				res.Initialize();
+			var description = new Interfaces.DataDescription();
+			description.ModelFilePath = path;
+			var model = new CoreAnimatedModel(path, description, EngineCoreData.GameCore.ResourceManager);
+				model.Initialize();
 			var nprim = 0;
 			var nvert = 0;
 			var nind = 0;
 
-			foreach (var m in res.ModelData.Model.Meshes) {
+			foreach (var m in model.ModelData.Model.Meshes) {
 				foreach (var mp in m.MeshParts) {
 
 
@@ -265,10 +259,10 @@ namespace Drawables {
 						// get the bone transform alone, without its translation.
 						worldTransform *= Matrix.CreateScale( widthScale, heightScale, widthScale) * Matrix.CreateTranslation(Vector3.UnitY * offset);
 						for (int i = 0; i < pos.Length; i += 1) {
-							layerpoints[i].Position = Vector3.Transform((pos[i]), worldTransform);
-							layerpoints[i].Normal = Vector3.TransformNormal((norm[i]), m.ParentBone.Transform);
-							layerpoints[i].BiNormal = Vector3.TransformNormal((bitan[i]), m.ParentBone.Transform);
-							layerpoints[i].Tangent = Vector3.TransformNormal((tan[i]), m.ParentBone.Transform);
+							layerpoints[i].Position = Vector3.Transform(pos[i], worldTransform);
+							layerpoints[i].Normal = Vector3.TransformNormal(norm[i], m.ParentBone.Transform);
+							layerpoints[i].BiNormal = Vector3.TransformNormal(bitan[i], m.ParentBone.Transform);
+							layerpoints[i].Tangent = Vector3.TransformNormal(tan[i], m.ParentBone.Transform);
 							layerpoints[i].TextureCoordinate0 = uv[i];
 						}
  
@@ -374,10 +368,9 @@ namespace Drawables {
 				var yPos = (short)(yy * res[yy].Count);
 				var xPos = (short)res[yy].Count;
 				for (int xx = 0; xx < res[yy].Count - 1; xx += 1) {
-					var refp = vtx[yPos + xx];
-					var refpup1 = vtx[yPos + xx + 1];
-					var refpupone = vtx[yPos + xx + 1 + xPos];
-					var refpupxpos = vtx[yPos + xx + xPos];
+					var corner = vtx[yPos + xx];
+					var nextCorner = vtx[yPos + xx + 1];
+					var oppositeCorner = vtx[yPos + xx + 1 + xPos];
 
 
 					// UVs run 0..1 across each ring (u) and 0..1 along the rings (v); with 5
@@ -392,7 +385,7 @@ namespace Drawables {
 					var tc3 = vtx[yPos + xx + xPos + 1].TextureCoordinate0;
 					
 					Vector3 vtang = Vector3.Zero, vbin = Vector3.Zero, norm = Vector3.Zero;
-				EngineCoreData.Tools.PolyHelper.ComputeFaceTBN(refpup1.Position, refp.Position, refpupone.Position,  tc2,tc1,tc3, ref vtang, ref vbin,ref norm);
+				EngineCoreData.Tools.PolyHelper.ComputeFaceTBN(nextCorner.Position, corner.Position, oppositeCorner.Position,  tc2,tc1,tc3, ref vtang, ref vbin,ref norm);
 
 				
 					// Normals are per quad and written to all four corners, so a vertex shared by
@@ -463,7 +456,7 @@ namespace Drawables {
 
 			var ckcount = curveX.Keys.Count - 1;
 			var s = curveStart * ckcount;
-			var sNext = s + (((float)(1) / (float)(steps - 1)) * (ckcount));
+			var sNext = s + ((1f / (steps - 1)) * (ckcount));
 
 			var p1 = new Vector3(curveX.Evaluate(s), curveY.Evaluate(s), curveZ.Evaluate(s));
 			var p2 = new Vector3(curveX.Evaluate(sNext), curveY.Evaluate(sNext), curveZ.Evaluate(sNext));
@@ -487,17 +480,17 @@ namespace Drawables {
 			}
 			mn = startRotation * mn;
 
-			var coerce = extruded.ToList();
-			Transformpoints(ref coerce, mn, startRadius);
+			var firstRing = extruded.ToList();
+			Transformpoints(ref firstRing, mn, startRadius);
 
 
 
 
-			res.Add(0, coerce);
+			res.Add(0, firstRing);
 
 			for (int i = 1; i < steps; i += 1) {
 
-				var translationAmt = s + ((float)(i) / (float)(steps - 1)) * (ckcount) * (curveEnd - curveStart);
+				var translationAmt = s + ((float)i / (steps - 1)) * (ckcount) * (curveEnd - curveStart);
 				var p3 = new Vector3(curveX.Evaluate(translationAmt), curveY.Evaluate(translationAmt), curveZ.Evaluate(translationAmt));
 				var newDiff = Vector3.Normalize(p3 - p1);
 
@@ -524,9 +517,9 @@ namespace Drawables {
 
 					// Radius blends from startRadius to endRadius by how far the step lies along
 					// the curve keys.
-					var scaleCoerce = Vector3.Lerp(startRadius, endRadius, translationAmt / (curveX.Keys.Count - 1));
+					var stepRadius = Vector3.Lerp(startRadius, endRadius, translationAmt / (curveX.Keys.Count - 1));
 				
-					Transformpoints(ref transformed, m, scaleCoerce);
+					Transformpoints(ref transformed, m, stepRadius);
 
 					res.Add(res.Count, transformed);
 
