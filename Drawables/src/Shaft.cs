@@ -378,9 +378,8 @@ namespace Drawables
         /// </summary>
         public override object CreateObject(SerializableDictionary<object, object> serializeBag, IResourceManager resourceManager, SceneRoots sceneRoots)
         {
-            Shaft shaft = null;
             var shapeType = (ShapeType)serializeBag[ShapeKey];
-            shaft = new Shaft(shapeType);
+            var shaft = new Shaft(shapeType);
 
             if (serializeBag.ContainsKey(ModelDescriptionKey))
                 shaft.ModelDescription = (DataDescription)serializeBag[ModelDescriptionKey];
@@ -674,7 +673,7 @@ namespace Drawables
             {
                 var key = new CurveKeyHolder(curveX.Keys[i], curveY.Keys[i], curveZ.Keys[i], curveX, curveY, curveZ);
                 Keys.Add(key);
-                key.PropertyChanged += (KeySetterUpper);
+                key.PropertyChanged += OnKeyChanged;
             }
         }
 
@@ -723,21 +722,21 @@ namespace Drawables
             var meshes = new List<ModelMesh>();
             meshes.Add(modelMesh);
 
-            var loMesh = new ModelBone();
-            loMesh.Index = 0;
-            loMesh.Name = "Root";
-            loMesh.AddMesh(modelMesh);
+            var rootBone = new ModelBone();
+            rootBone.Index = 0;
+            rootBone.Name = "Root";
+            rootBone.AddMesh(modelMesh);
 
 
-            lodBones = new SerializableGenericList<ModelBone>() { loMesh };
-            modelMesh.ParentBone = loMesh;
+            lodBones = new SerializableGenericList<ModelBone>() { rootBone };
+            modelMesh.ParentBone = rootBone;
 
             modelData = new ShaftModelData(this, modelMesh, meshParts, GpuVertexBuffer, _indexBuffer, numVertices, numPrimitives);
 
             var model = new Model(GameCore.Game.GraphicsDevice, lodBones, meshes);
             ((ShaftModelData)modelData).Model = model;
 
-            ((ShaftModelData)modelData).Model.Root = loMesh;
+            ((ShaftModelData)modelData).Model.Root = rootBone;
             ((ShaftModelData)modelData).BoneTransforms = new Matrix[lodBones.Count];
             boneTransforms = new Matrix[lodBones.Count];
 
@@ -806,22 +805,18 @@ namespace Drawables
             for (int angle = 0; angle <= 8; angle += 2)
             {
                 var newAngle = angle * angleStep;
-                float x = 1.0f * (float)Math.Cos(newAngle);
-                float y = 1.0f * (float)Math.Sin(newAngle);
+                float x = (float)Math.Cos(newAngle);
+                float y = (float)Math.Sin(newAngle);
                 circle.Add(new Vector3(x, y, 0.0f));
             }
 
             ComputeTangents(curveX, curveY, curveZ);
-
-            int fullVerticesCount = 0;
 
             var indices = new List<int>();
             var vertices = new List<ShaftVertexFormat>();
 
             this.numPrimitives = 0;
             this.numVertices = 0;
-
-            angleStep = (float)Math.PI * 2 / 6;
 
             for (int angle = 0; angle < 360; angle += 60)
             {
@@ -833,8 +828,6 @@ namespace Drawables
                 Dictionary<int, List<Vector3>> res = ObjectHelper.ExtrudePointsAlongCurve(CreationNormal, circle, curveX, curveY, curveZ, curveX.Keys.Count * Steps, Matrix.Identity, StartScale, EndScale, _useWorldCreationNormal, wireOffset);
                 ShaftVertexFormat[] vtx = new ShaftVertexFormat[res.Count * circle.Count];
 
-                var verticesForBvh = new List<Vector3>();
-
                 foreach (var ring in res.Keys)
                 {
                     int ringSublevel = ring * circle.Count;
@@ -843,8 +836,6 @@ namespace Drawables
                     {
                         vtx[ringSublevel + k] = new ShaftVertexFormat(vert, Vector3.One, Vector2.Zero);
                         k += 1;
-
-                        verticesForBvh.Add(vert);
                     }
                 }
 
@@ -854,7 +845,6 @@ namespace Drawables
                 numPrimitives += pcount;
 
                 int idxcount = pcount * 3;
-                fullVerticesCount += idxcount;
                 int[] indexbuf = new int[idxcount];     // 6 vertices per segment -> prev_idx to idx -> 2 triangles in a quad-like structure
 
                 BuildGeometry(res, vtx, indexbuf, vertices);
@@ -914,8 +904,6 @@ namespace Drawables
                     Matrix.Identity, UseModelInWorldUp, Vector3.Zero);
                 ShaftVertexFormat[] vtx = new ShaftVertexFormat[res.Count * circle.Count];
 
-                var verticesForBvh = new List<Vector3>();
-
                 foreach (var ring in res.Keys)
                 {
                     int ringSublevel = ring * circle.Count;
@@ -925,8 +913,6 @@ namespace Drawables
                     {
                         vtx[ringSublevel + k] = new ShaftVertexFormat(vert, Vector3.One, Vector2.Zero);
                         k += 1;
-
-                        verticesForBvh.Add(vert);
                     }
                 }
 
@@ -934,7 +920,6 @@ namespace Drawables
                 numPrimitives += pcount;
 
                 int idxcount = pcount * 3;
-                fullVerticesCount += idxcount;
                 int[] indexbuf = new int[idxcount];     // 6 vertices per segment -> prev_idx to idx -> 2 triangles in a quad-like structure
 
                 BuildGeometry(res, vtx, indexbuf, vertices);
@@ -958,32 +943,32 @@ namespace Drawables
             _cullingBox = BoundingBox.CreateFromPoints(vertices.Select(x => x.Position));
 
             var offset = Vector3.Lerp(_cullingBox.Min, _cullingBox.Max, 0.5f);
-            var trnsVtx = vertices.ToArray();
-            var trns = Matrix.CreateTranslation(offset);
-            trns = Matrix.Invert(trns);
-            for (int i = 0; i < trnsVtx.Length; i += 1)
-                trnsVtx[i].Position = Vector3.Transform(trnsVtx[i].Position, trns);
+            var centredVertices = vertices.ToArray();
+            var toCentre = Matrix.CreateTranslation(offset);
+            toCentre = Matrix.Invert(toCentre);
+            for (int i = 0; i < centredVertices.Length; i += 1)
+                centredVertices[i].Position = Vector3.Transform(centredVertices[i].Position, toCentre);
 
             subObjectInfos_PerMesh = new List<List<List<Vector3>>> { new List<List<Vector3>>() };
             this.indices = new List<List<List<int>>> { new List<List<int>>() };
             
             int counter = 0;
-            foreach (var suboj in subObjectInfos)
+            foreach (var subObject in subObjectInfos)
             {
                 subObjectInfos_PerMesh[0].Add(new List<Vector3>());
                 this.indices[0].Add(new List<int>());
-                for (int i = 0; i < suboj.Partvertices.Count; i += 1)
-                    suboj.Partvertices[i] = Vector3.Transform(suboj.Partvertices[i], trns);
+                for (int i = 0; i < subObject.Partvertices.Count; i += 1)
+                    subObject.Partvertices[i] = Vector3.Transform(subObject.Partvertices[i], toCentre);
 
                 // Every sub-object's collision list receives all shifted vertices, not just its
                 // own. Its indices are therefore read against the whole buffer.
-                subObjectInfos_PerMesh[0][counter].AddRange(trnsVtx.Select(x => x.Position));
-                this.indices[0][counter].AddRange(suboj.Indices);
+                subObjectInfos_PerMesh[0][counter].AddRange(centredVertices.Select(x => x.Position));
+                this.indices[0][counter].AddRange(subObject.Indices);
                 counter += 1;
             }
 
-            _cullingBox = BoundingBox.CreateFromPoints(trnsVtx.Select(x => x.Position));
-            GpuVertexBuffer.SetData(trnsVtx);
+            _cullingBox = BoundingBox.CreateFromPoints(centredVertices.Select(x => x.Position));
+            GpuVertexBuffer.SetData(centredVertices);
 
             // Without BVH collision, the removed centre offset is restored through Translation so
             // the shape stays where it was drawn. In BVH mode, the offset is not restored here.
@@ -1042,8 +1027,6 @@ namespace Drawables
 
             int[] indexbuf;
 
-            int fullVerticesCount = 0;
-
             var indices = new List<int>();
 
             var vertices = new List<ShaftVertexFormat>();
@@ -1057,8 +1040,6 @@ namespace Drawables
 
             ShaftVertexFormat[] vtx = new ShaftVertexFormat[res.Count * circle.Count];
 
-            var verticesForBvh = new List<Vector3>();
-
             foreach (var ring in res.Keys)
             {
                 int ringSublevel = ring * circle.Count;
@@ -1068,8 +1049,6 @@ namespace Drawables
                 {
                     vtx[ringSublevel + k] = new ShaftVertexFormat(vert, Vector3.One, Vector2.Zero);
                     k += 1;
-
-                    verticesForBvh.Add(vert);
                 }
             }
 
@@ -1086,7 +1065,6 @@ namespace Drawables
             ObjectHelper.SplitPerVertexNormal(ref verticesList, ref indexBufferList, vertices.Count);
 
             numPrimitives += indexBufferList.Count / 3;
-            fullVerticesCount += indexBufferList.Count;
             numVertices += verticesList.Count;
 
             vertices.AddRange(verticesList);
@@ -1114,9 +1092,9 @@ namespace Drawables
                 // The cover's rings scale with its share of the path. With range 0.1, offset 0 and
                 // 10 Steps, this gives 3 per key, and 5 keys give 15 rings. The cast and Max keep
                 // at least 3.
-                var mySteps = (RampStartCoverRange - RampStartCoverOffset) * Steps * 3.0f;
+                var coverSteps = (RampStartCoverRange - RampStartCoverOffset) * Steps * 3.0f;
 
-                res = ObjectHelper.ExtrudePointsAlongCurve(CreationNormal, circle, curveX, curveY, curveZ, (int)Math.Max(3, curveX.Keys.Count * mySteps), Matrix.Identity, StartScale, EndScale, _useWorldCreationNormal, offset, RampStartCoverOffset, RampStartCoverRange);
+                res = ObjectHelper.ExtrudePointsAlongCurve(CreationNormal, circle, curveX, curveY, curveZ, (int)Math.Max(3, curveX.Keys.Count * coverSteps), Matrix.Identity, StartScale, EndScale, _useWorldCreationNormal, offset, RampStartCoverOffset, RampStartCoverRange);
 
                 var coverVtx = new ShaftVertexFormat[res.Count * circle.Count];
 
@@ -1129,7 +1107,6 @@ namespace Drawables
                     {
                         coverVtx[ringSublevel + k] = new ShaftVertexFormat(vert, Vector3.One, Vector2.Zero);
                         k += 1;
-                        verticesForBvh.Add(vert);
                     }
                 }
 
@@ -1154,35 +1131,35 @@ namespace Drawables
             _cullingBox = BoundingBox.CreateFromPoints(vertices.Select(x => x.Position));
 
             var newOffset = Vector3.Lerp(_cullingBox.Min, _cullingBox.Max, 0.5f);
-            var trnsVtx = vertices.ToArray();
-            var trns = Matrix.CreateTranslation(newOffset);
-            trns = Matrix.Invert(trns);
-            for (int i = 0; i < trnsVtx.Length; i += 1)
-                trnsVtx[i].Position = Vector3.Transform(trnsVtx[i].Position, trns);
+            var centredVertices = vertices.ToArray();
+            var toCentre = Matrix.CreateTranslation(newOffset);
+            toCentre = Matrix.Invert(toCentre);
+            for (int i = 0; i < centredVertices.Length; i += 1)
+                centredVertices[i].Position = Vector3.Transform(centredVertices[i].Position, toCentre);
 
             subObjectInfos_PerMesh = new List<List<List<Vector3>>> { new List<List<Vector3>>() };
             this.indices = new List<List<List<int>>> { new List<List<int>>() };
 
             int counter = 0;
-            foreach (var suboj in subObjectInfos)
+            foreach (var subObject in subObjectInfos)
             {
                 subObjectInfos_PerMesh[0].Add(new List<Vector3>());
                 this.indices[0].Add(new List<int>());
-                for(int i = 0; i < suboj.Partvertices.Count; i += 1)
-                    suboj.Partvertices[i] = Vector3.Transform(suboj.Partvertices[i], trns);
+                for(int i = 0; i < subObject.Partvertices.Count; i += 1)
+                    subObject.Partvertices[i] = Vector3.Transform(subObject.Partvertices[i], toCentre);
 
-                subObjectInfos_PerMesh[0][counter].AddRange(trnsVtx.Select(x => x.Position));
-                this.indices[0][counter].AddRange(suboj.Indices);
+                subObjectInfos_PerMesh[0][counter].AddRange(centredVertices.Select(x => x.Position));
+                this.indices[0][counter].AddRange(subObject.Indices);
                 counter += 1;
             }
 
-            _cullingBox = BoundingBox.CreateFromPoints(trnsVtx.Select(x => x.Position));
+            _cullingBox = BoundingBox.CreateFromPoints(centredVertices.Select(x => x.Position));
             
             _indexBuffer = new IndexBuffer(GameCore.Game.GraphicsDevice, IndexElementSize.ThirtyTwoBits, indices.Count, BufferUsage.WriteOnly);
             _indexBuffer.SetData(indices.ToArray());
 
             GpuVertexBuffer = new VertexBuffer(GameCore.Game.GraphicsDevice, _vertexDecl, vertices.Count, BufferUsage.WriteOnly);
-            GpuVertexBuffer.SetData(trnsVtx);
+            GpuVertexBuffer.SetData(centredVertices);
 
             if (!_useBvhCollision)
                 Translation = newOffset;
@@ -1210,8 +1187,8 @@ namespace Drawables
                 for (int angle = 0; angle <= 8; angle += 2)
                 {
                     var newAngle = angle * angleStep;
-                    float x = 1.0f * (float)Math.Cos(newAngle);
-                    float y = 1.0f * (float)Math.Sin(newAngle);
+                    float x = (float)Math.Cos(newAngle);
+                    float y = (float)Math.Sin(newAngle);
                     circle.Add(new Vector3(x, y, 0.0f));
                 }
             }
@@ -1231,9 +1208,9 @@ namespace Drawables
             // result is 7 keys renumbered 0..6.
             if (isRubber)
             {
-                var diffxs = new List<CurveKey>();
-                var diffys = new List<CurveKey>();
-                var diffzs = new List<CurveKey>();
+                var extraKeysX = new List<CurveKey>();
+                var extraKeysY = new List<CurveKey>();
+                var extraKeysZ = new List<CurveKey>();
 
                 for (int i = 1; i < _curveX.Keys.Count; i += 1)
                 {
@@ -1245,27 +1222,27 @@ namespace Drawables
                     var distance = Vector3.Distance(newPoint1, newPoint2);
                     var dir = Vector3.Normalize(newPoint2 - newPoint1);
 
-                    var closer = newPoint1 + dir * .05f * distance;
-                    var backer = newPoint2 - dir * .05f * distance;
+                    var nearStart = newPoint1 + dir * .05f * distance;
+                    var nearEnd = newPoint2 - dir * .05f * distance;
 
 
                     // Both inserted keys get the span's start position. The stable OrderBy keeps
                     // the original key first, then the near and far points, before renumbering.
-                    diffxs.Add(new CurveKey(i - 1, closer.X));
-                    diffys.Add(new CurveKey(i - 1, closer.Y));
-                    diffzs.Add(new CurveKey(i - 1, closer.Z));
+                    extraKeysX.Add(new CurveKey(i - 1, nearStart.X));
+                    extraKeysY.Add(new CurveKey(i - 1, nearStart.Y));
+                    extraKeysZ.Add(new CurveKey(i - 1, nearStart.Z));
 
-                    diffxs.Add(new CurveKey(i - 1, backer.X));
-                    diffys.Add(new CurveKey(i - 1, backer.Y));
-                    diffzs.Add(new CurveKey(i - 1, backer.Z));
+                    extraKeysX.Add(new CurveKey(i - 1, nearEnd.X));
+                    extraKeysY.Add(new CurveKey(i - 1, nearEnd.Y));
+                    extraKeysZ.Add(new CurveKey(i - 1, nearEnd.Z));
                 }
 
                 var newKeysX = _curveX.Keys.ToList();
-                newKeysX.AddRange(diffxs);
+                newKeysX.AddRange(extraKeysX);
                 var newKeysY = _curveY.Keys.ToList();
-                newKeysY.AddRange(diffys);
+                newKeysY.AddRange(extraKeysY);
                 var newKeysZ = _curveZ.Keys.ToList();
-                newKeysZ.AddRange(diffzs);
+                newKeysZ.AddRange(extraKeysZ);
 
                 var orderedKeyXs = newKeysX.AsEnumerable().OrderBy(v => v.Position).ToList();
                 var orderedKeyYs = newKeysY.AsEnumerable().OrderBy(v => v.Position).ToList();
@@ -1301,8 +1278,6 @@ namespace Drawables
 
             int[] indexbuf;
 
-            int fullVerticesCount = 0;
-
             var indices = new List<int>();
 
             var vertices = new List<ShaftVertexFormat>();
@@ -1313,8 +1288,6 @@ namespace Drawables
             var offset = Vector3.Zero;
             Dictionary<int, List<Vector3>> res = ObjectHelper.ExtrudePointsAlongCurve(CreationNormal, circle, _curveX, _curveY, _curveZ, _curveX.Keys.Count * Steps, Matrix.Identity, StartScale, EndScale, _useWorldCreationNormal, offset);
             ShaftVertexFormat[] vtx = new ShaftVertexFormat[res.Count * circle.Count];
-                var verticesForBvh = new List<Vector3>();
-
                 foreach (var ring in res.Keys)
                 {
                     int ringSublevel = ring * circle.Count;
@@ -1324,8 +1297,6 @@ namespace Drawables
                     {
                         vtx[ringSublevel + k] = new ShaftVertexFormat(vert, Vector3.One, Vector2.Zero);
                         k += 1;
-
-                        verticesForBvh.Add(vert);
                     }
                 }
 
@@ -1342,7 +1313,6 @@ namespace Drawables
             ObjectHelper.SplitPerVertexNormal(ref verticesList, ref indexBufferList, vertices.Count);
 
             numPrimitives += indexBufferList.Count / 3;
-            fullVerticesCount += indexBufferList.Count;
             numVertices += verticesList.Count;
 
             vertices.AddRange(verticesList);
@@ -1363,9 +1333,9 @@ namespace Drawables
                 circle.Add(new Vector3(-.05f, -.03f, .03f));
                 circle.Add(new Vector3(.05f, -.03f, .03f));
 
-                var mySteps = (RampStartCoverRange - RampStartCoverOffset) * Steps * 3.0f;
+                var coverSteps = (RampStartCoverRange - RampStartCoverOffset) * Steps * 3.0f;
 
-                res = ObjectHelper.ExtrudePointsAlongCurve(CreationNormal, circle, _curveX, _curveY, _curveZ, (int)Math.Max(3, _curveX.Keys.Count * mySteps), Matrix.Identity, StartScale, EndScale, _useWorldCreationNormal, offset, RampStartCoverOffset, RampStartCoverRange);
+                res = ObjectHelper.ExtrudePointsAlongCurve(CreationNormal, circle, _curveX, _curveY, _curveZ, (int)Math.Max(3, _curveX.Keys.Count * coverSteps), Matrix.Identity, StartScale, EndScale, _useWorldCreationNormal, offset, RampStartCoverOffset, RampStartCoverRange);
 
                 var coverVtx = new ShaftVertexFormat[res.Count * circle.Count];
 
@@ -1378,8 +1348,6 @@ namespace Drawables
                     {
                         coverVtx[ringSublevel + k] = new ShaftVertexFormat(vert, Vector3.One, Vector2.Zero);
                         k += 1;
-
-                        verticesForBvh.Add(vert);
                     }
                 }
 
@@ -1402,35 +1370,35 @@ namespace Drawables
             _cullingBox = BoundingBox.CreateFromPoints(vertices.Select(x => x.Position));
 
             var theOffset = Vector3.Lerp(_cullingBox.Min, _cullingBox.Max, 0.5f);
-            var trnsVtx = vertices.ToArray();
-            var trns = Matrix.CreateTranslation(theOffset);
-            trns = Matrix.Invert(trns);
-            for (int i = 0; i < trnsVtx.Length; i += 1)
-                trnsVtx[i].Position = Vector3.Transform(trnsVtx[i].Position, trns);
+            var centredVertices = vertices.ToArray();
+            var toCentre = Matrix.CreateTranslation(theOffset);
+            toCentre = Matrix.Invert(toCentre);
+            for (int i = 0; i < centredVertices.Length; i += 1)
+                centredVertices[i].Position = Vector3.Transform(centredVertices[i].Position, toCentre);
 
             subObjectInfos_PerMesh = new List<List<List<Vector3>>> { new List<List<Vector3>>() };
             this.indices = new List<List<List<int>>> { new List<List<int>>() };
 
             int counter = 0;
-            foreach (var suboj in subObjectInfos)
+            foreach (var subObject in subObjectInfos)
             {
                 subObjectInfos_PerMesh[0].Add(new List<Vector3>());
                 this.indices[0].Add(new List<int>());
-                for (int i = 0; i < suboj.Partvertices.Count; i += 1)
-                    suboj.Partvertices[i] = Vector3.Transform(suboj.Partvertices[i], trns);
+                for (int i = 0; i < subObject.Partvertices.Count; i += 1)
+                    subObject.Partvertices[i] = Vector3.Transform(subObject.Partvertices[i], toCentre);
 
-                subObjectInfos_PerMesh[0][counter].AddRange(trnsVtx.Select(x => x.Position));
-                this.indices[0][counter].AddRange(suboj.Indices);
+                subObjectInfos_PerMesh[0][counter].AddRange(centredVertices.Select(x => x.Position));
+                this.indices[0][counter].AddRange(subObject.Indices);
                 counter += 1;
             }
 
-            _cullingBox = BoundingBox.CreateFromPoints(trnsVtx.Select(x => x.Position));
+            _cullingBox = BoundingBox.CreateFromPoints(centredVertices.Select(x => x.Position));
 
             _indexBuffer = new IndexBuffer(GameCore.Game.GraphicsDevice, IndexElementSize.ThirtyTwoBits, indices.Count, BufferUsage.WriteOnly);
             _indexBuffer.SetData(indices.ToArray());
 
             GpuVertexBuffer = new VertexBuffer(GameCore.Game.GraphicsDevice, _vertexDecl, vertices.Count, BufferUsage.WriteOnly);
-            GpuVertexBuffer.SetData(trnsVtx);
+            GpuVertexBuffer.SetData(centredVertices);
 
             if (!_useBvhCollision)
                 Translation = theOffset;
@@ -1439,7 +1407,7 @@ namespace Drawables
         /// <summary>
         /// Any edit made through a key holder rebuilds the whole shape.
         /// </summary>
-        private void KeySetterUpper(object sender, EventArgs args)
+        private void OnKeyChanged(object sender, EventArgs args)
         {
             // The edit is in the keys, whose order a Position edit can change. Vertices follows
             // them, so the rebuild does not copy the old points back over the edit.
