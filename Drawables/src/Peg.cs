@@ -34,15 +34,15 @@ namespace Drawables
 		}
 
 		/// <summary>
-		/// Depth-first walk over x and all of its descendants; a cycle in _children would recurse
+		/// Depth-first walk over node and all of its descendants; a cycle in _children would recurse
 		/// without end.
 		/// </summary>
-		internal void PropagateChange(Peg x, Peg y)
+		internal void PropagateChange(Peg node, Peg source)
 		{
-			x.ReferenceChangedEvent(y);
-			foreach (var item in x._children)
+			node.ReferenceChangedEvent(source);
+			foreach (var item in node._children)
 			{
-				PropagateChange(item, y);
+				PropagateChange(item, source);
 			}
 		}
 		#endregion 
@@ -254,9 +254,9 @@ namespace Drawables
 		{
 			// The three mutexes are always taken in the order bullet, update, page flip; any other
 			// path taking them in a different order can deadlock against this one.
-			var bulletLock = VTLock._mutexBulletThread.WaitOne();
-			var updateLock = VTLock._mutexUpdateThread.WaitOne();
-			var drawLock = VTLock._mutexPageFlip.WaitOne();
+			VTLock._mutexBulletThread.WaitOne();
+			VTLock._mutexUpdateThread.WaitOne();
+			VTLock._mutexPageFlip.WaitOne();
 			try
 			{
 				Rebuild = true;
@@ -322,8 +322,7 @@ namespace Drawables
 			_children = new List<Peg>();
 			// The handler is attached to a static event, so every Peg created is notified of any
 			// shape definition change, not only changes to its own list, until it is disposed.
-			ShapeDefinition.PopertyChangedDelegate eventer = new ShapeDefinition.PopertyChangedDelegate(ShapeDefinitionPropertyChanged);
-			ShapeDefinition.PropertyChanged += eventer;
+			ShapeDefinition.PropertyChanged += ShapeDefinitionPropertyChanged;
 
 			Name = @"PegModel";
 		}
@@ -439,13 +438,13 @@ namespace Drawables
 		
 		protected override void SetupModelData()
 		{
-			var tdata = ModelDescription;
+			var oldDescription = ModelDescription;
 
 			var meshParts = new List<ModelMeshPart>();
 
 			foreach (var item in _subObjectInfo)
 			{
-				var temp = new ModelMeshPart
+				var part = new ModelMeshPart
 				{
 					VertexBuffer = GpuVertexBuffer,
 					IndexBuffer = _indexBuffer,
@@ -454,7 +453,7 @@ namespace Drawables
 					StartIndex = item.StartIndex,
 					VertexOffset = item.Offset
 				};
-				meshParts.Add(temp);
+				meshParts.Add(part);
 			}
 
 			var modelMesh = new ModelMesh(GameCore.Game.GraphicsDevice, meshParts)
@@ -514,9 +513,9 @@ namespace Drawables
 			}
 
 			// Restores the description captured on entry in case the setup above replaced it.
-			if (tdata != null)
+			if (oldDescription != null)
 			{
-				ModelDescription = tdata;
+				ModelDescription = oldDescription;
 			}
 		}
 
@@ -637,16 +636,16 @@ namespace Drawables
 			_cullingBox = BoundingBox.CreateFromPoints(vertListVector);
 			// The pivot is the box centre in X and Z but its lowest Y, so the mesh ends up resting
 			// on its base at the origin.
-			var temp = Vector3.Lerp(_cullingBox.Min, _cullingBox.Max, 0.5f);
-			temp.Y = _cullingBox.Min.Y;
+			var pivot = Vector3.Lerp(_cullingBox.Min, _cullingBox.Max, 0.5f);
+			pivot.Y = _cullingBox.Min.Y;
 			var vBuffer = vertList.ToArray();
 
-			var vMat = Matrix.CreateTranslation(temp);
-			vMat = Matrix.Invert(vMat);
+			var toPivot = Matrix.CreateTranslation(pivot);
+			toPivot = Matrix.Invert(toPivot);
 			// realign mesh parts to 0,0(Bonefalgs hinge or bottom => Peg)
 			for (var i = 0; i < vBuffer.Length; i += 1)
 			{
-				vBuffer[i].Position = Vector3.Transform(vBuffer[i].Position, vMat);
+				vBuffer[i].Position = Vector3.Transform(vBuffer[i].Position, toPivot);
 			}
 
 			// set up guide Bvh data...
@@ -658,7 +657,7 @@ namespace Drawables
 				_loDsCollissionVerts[0].Add(new List<Vector3>());
 				_loDsCollissionIndices[0].Add(new List<int>());
 				for (var x = 0; x < item.Partvertices.Count; x += 1)
-					item.Partvertices[x] = Vector3.Transform(item.Partvertices[x], vMat);
+					item.Partvertices[x] = Vector3.Transform(item.Partvertices[x], toPivot);
 				// Each part's collision vertex list gets the whole vertex buffer, so the part's
 				// indices, which address the combined buffer, stay valid.
 				_loDsCollissionVerts[0][counter].AddRange(vBuffer.Select(x => x.Position));
@@ -683,7 +682,7 @@ namespace Drawables
 			// its place in the world.
 			if (!UseBvhCollision)
 			{
-				Translation = temp;
+				Translation = pivot;
 			}
 		}
 
@@ -798,17 +797,15 @@ namespace Drawables
 				}
 			}
 
-			var IsRubber = false;
 			if (GpuVertexBuffer == null || Rebuild)
 			{
 				BuildGuide();
-				IsRubber = false;
 			}
 
 			SetupModelData();
 			SetupLocalBoneTransforms();
-			// IsRubber is always false here, so collision data is set up only on a rebuild.
-			if (IsRubber || Rebuild)
+			// Collision data is set up only on a rebuild.
+			if (Rebuild)
 			{
 				SetupCollisionData();
 			}
@@ -819,8 +816,7 @@ namespace Drawables
 
 		public override object CreateObject(SerializableDictionary<object, object> serializeBag, IResourceManager resourceManager, SceneRoots sceneRoots)
 		{
-			Peg model;
-			model = new Peg();
+			var model = new Peg();
 			if (serializeBag.ContainsKey("Description"))
 			{
 				model.ModelDescription = (DataDescription)serializeBag["Description"];
