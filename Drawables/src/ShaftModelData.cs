@@ -42,16 +42,16 @@ namespace Drawables
             mat.EffectMaterialResource = ResourceManager.LoadEffectMaterial("Shaft");
             // The property bag is cloned so that edits to this part's material values do not reach
             // the shared effect material.
-            IEffectMaterialPropertyBag test = mat.EffectMaterialResource.EffectMaterial.PropertyBag.ClonePropertyBag();
-            mat.MaterialPropertyBag = test;
+            IEffectMaterialPropertyBag propertyBag = mat.EffectMaterialResource.EffectMaterial.PropertyBag.ClonePropertyBag();
+            mat.MaterialPropertyBag = propertyBag;
 
             List<string> common = new List<string>();
-            // Both loops run over the same bag, since MaterialPropertyBag was set to test just
+            // Both loops run over the same bag, since MaterialPropertyBag was set to propertyBag just
             // above, so every key matches itself and the copy below writes each value back onto
             // itself.
             foreach (string key in mat.MaterialPropertyBag.PropertyList.Keys)
             {
-                foreach (string matKey in test.PropertyList.Keys)
+                foreach (string matKey in propertyBag.PropertyList.Keys)
                 {
                     if (key == matKey)
                     {
@@ -62,10 +62,10 @@ namespace Drawables
 
             for (int i = 0; i < common.Count; i++)
             {
-                test.PropertyList[common[i]] = mat.MaterialPropertyBag.PropertyList[common[i]];
+                propertyBag.PropertyList[common[i]] = mat.MaterialPropertyBag.PropertyList[common[i]];
             }
 
-            mat.MaterialPropertyBag = test;
+            mat.MaterialPropertyBag = propertyBag;
             MaterialParts.Add(mat);
         }
 
@@ -91,13 +91,13 @@ namespace Drawables
 
                mat.EffectMaterialResource = ResourceManager.LoadEffectMaterial("Shaft");
 
-               IEffectMaterialPropertyBag test = mat.EffectMaterialResource.EffectMaterial.PropertyBag.ClonePropertyBag();
-                mat.MaterialPropertyBag = test;
+               IEffectMaterialPropertyBag propertyBag = mat.EffectMaterialResource.EffectMaterial.PropertyBag.ClonePropertyBag();
+                mat.MaterialPropertyBag = propertyBag;
 
                 List<string> common = new List<string>();
                 foreach (string key in mat.MaterialPropertyBag.PropertyList.Keys)
                 {
-                    foreach (string matKey in test.PropertyList.Keys)
+                    foreach (string matKey in propertyBag.PropertyList.Keys)
                     {
                         if (key == matKey)
                         {
@@ -108,10 +108,10 @@ namespace Drawables
 
                 for (int i = 0; i < common.Count; i++)
                 {
-                    test.PropertyList[common[i]] = mat.MaterialPropertyBag.PropertyList[common[i]];
+                    propertyBag.PropertyList[common[i]] = mat.MaterialPropertyBag.PropertyList[common[i]];
                 }
 
-                mat.MaterialPropertyBag = test;
+                mat.MaterialPropertyBag = propertyBag;
                 MaterialParts.Add(mat);
             }
 
@@ -129,43 +129,42 @@ namespace Drawables
             TriangleIndexVertexArrays = new List<List<TriangleIndexVertexArray>>();
             for (int i = 0; i < meshPartsVertexData.Count; i++)
             {
-                List<List<Vector3>> model1Data = meshPartsVertexData[i];
-                List<List<int>> model1Indices = meshPartsIndiceData[i];
+                List<List<Vector3>> modelVertices = meshPartsVertexData[i];
+                List<List<int>> modelIndices = meshPartsIndiceData[i];
                 OptimizedBvhs.Add(new List<OptimizedBvh>());
                 TriangleIndexVertexArrays.Add(new List<TriangleIndexVertexArray>());
-                for (int j = 0; j < model1Data.Count; j++)
+                for (int j = 0; j < modelVertices.Count; j++)
                 {
                     // Fresh copies are made so the triangle array does not share the caller's
                     // lists.
                     List<int> indices = new List<int>();
                     List<Vector3> vertices = new List<Vector3>();
-                    int partIndex = j;
-                    foreach (int i1 in model1Indices[partIndex])
+                    foreach (int index in modelIndices[j])
                     {
-                        indices.Add(i1);
+                        indices.Add(index);
                     }
 
-                    foreach (Vector3 vector3 in model1Data[partIndex])
+                    foreach (Vector3 vertex in modelVertices[j])
                     {
-                        vertices.Add(vector3);
+                        vertices.Add(vertex);
                     }
 
                     // Triangle count is the index count divided by 3, e.g. 36 indices give 12
                     // triangles; any leftover indices that do not fill a triangle are ignored.
                     // Strides are three ints per triangle and three floats per vertex.
-                    var temp = new TriangleIndexVertexArray(indices.Count / 3, indices, sizeof(int) * 3, vertices.Count, vertices, sizeof(float) * 3);
+                    var triangles = new TriangleIndexVertexArray(indices.Count / 3, indices, sizeof(int) * 3, vertices.Count, vertices, sizeof(float) * 3);
                     // The two true flags ask for quantized AABB compression and for the BVH to be
                     // built right away, so the node lists cleared below are already filled.
-                    var boundsTri = new BvhTriangleMeshShape(temp, true, true);
+                    var meshShape = new BvhTriangleMeshShape(triangles, true, true);
 
                     //We need to clear the collision leafnodes and quantized nodes or we will can not clone and destroy this shape
                     // and it will cause an exception in the leafnodelist enumerator.
-                    ((QuantizedBvh)boundsTri.GetOptimizedBvh()).MLeafNodes.Clear();
-                    ((QuantizedBvh)boundsTri.GetOptimizedBvh()).MQuantizedLeafNodes.Clear();
-                    ((QuantizedBvh)boundsTri.GetOptimizedBvh()).MContiguousNodes.Clear();
+                    ((QuantizedBvh)meshShape.GetOptimizedBvh()).MLeafNodes.Clear();
+                    ((QuantizedBvh)meshShape.GetOptimizedBvh()).MQuantizedLeafNodes.Clear();
+                    ((QuantizedBvh)meshShape.GetOptimizedBvh()).MContiguousNodes.Clear();
                     // The BVH kept here is the one whose node lists were emptied above.
-                    OptimizedBvhs[i].Add(boundsTri.GetOptimizedBvh());
-                    TriangleIndexVertexArrays[i].Add(temp);
+                    OptimizedBvhs[i].Add(meshShape.GetOptimizedBvh());
+                    TriangleIndexVertexArrays[i].Add(triangles);
                 }
             }
         }
