@@ -31,7 +31,7 @@ namespace Drawables
     {
         CustomModel theModel;
         ISpecEditor theSpecEditor;
-        protected Effect sphereEffect;
+        protected Effect outlineEffect;
         protected int vertIndex;
         BulletCollideInfo pickInfo = null;
         private VertexBuffer verticesBuffer;
@@ -41,7 +41,7 @@ namespace Drawables
         BasicEffect basicEffect;
         
         MouseButtons buttonState;
-        bool doCalcTemp;
+        bool pointsMoved;
 
         /// <summary>
         /// Never reported as spawned, and assignments are ignored, so the helper stays out of the
@@ -98,15 +98,15 @@ namespace Drawables
             spherePickList[vertIndex].Translation = theSpecEditor.ModelViewerControl.AxisManipulator.Transform.Translation;
             // Defers the costly model rebuild to mouse release instead of doing it on every drag
             // step.
-            doCalcTemp = true;
+            pointsMoved = true;
 
         }
         
         public override void Initialize()
         {
             base.Initialize();
-            ICoreResourceEffect resountoEffect = GameCore.LoadEffect("EdgeAddEffect.fx");
-            sphereEffect = resountoEffect.Effect;
+            ICoreResourceEffect effectResource = GameCore.LoadEffect("EdgeAddEffect.fx");
+            outlineEffect = effectResource.Effect;
             if (basicEffect == null || basicEffect.IsDisposed)
             {
                 basicEffect = new BasicEffect(GameCore.Game.GraphicsDevice);
@@ -147,10 +147,10 @@ namespace Drawables
                 var sphere = new SphereShape(0.5f);
                 var bulletInfo = new BulletCollideInfo(theModel, DefaultProperties.PickPriority, DefaultProperties.PickCost, DefaultProperties.PickCaps) {userData = index};
                 sphere.SetUserPointer(bulletInfo);
-                var bW = Matrix.CreateTranslation(vertex);
-                var body = BasicSimulation.LocalCreateRigidBody(10f, ref bW, sphere, false, pickGroup, pickGroup);
+                var sphereWorld = Matrix.CreateTranslation(vertex);
+                var body = BasicSimulation.LocalCreateRigidBody(10f, ref sphereWorld, sphere, false, pickGroup, pickGroup);
                 body.ForceActivationState(ActivationState.DISABLE_DEACTIVATION);
-                body.SetWorldTransform((IndexedMatrix)bW);
+                body.SetWorldTransform((IndexedMatrix)sphereWorld);
                 
                 // Spheres exist only for picking and must not push or be pushed by other bodies.
                 body.SetCollisionFlags(CollisionFlags.CF_NO_CONTACT_RESPONSE);
@@ -202,13 +202,13 @@ namespace Drawables
         void theModelPartsMatData_BasicEffectDraw(IRenderTracer renderTracer, IModelPartsMaterialData modelPartsData)
         {
             GameCore.RenderContext.GraphicsDevice.SetVertexBuffer(verticesBuffer);
-            sphereEffect.Parameters["World"].SetValue(WorldTransform);
-            sphereEffect.Parameters["theCameraPosition"].SetValue(Matrix.Invert(renderTracer.View));
-            sphereEffect.Parameters["View"].SetValue(renderTracer.View);
-            sphereEffect.Parameters["Projection"].SetValue(renderTracer.Projection);
+            outlineEffect.Parameters["World"].SetValue(WorldTransform);
+            outlineEffect.Parameters["theCameraPosition"].SetValue(Matrix.Invert(renderTracer.View));
+            outlineEffect.Parameters["View"].SetValue(renderTracer.View);
+            outlineEffect.Parameters["Projection"].SetValue(renderTracer.Projection);
             // Height over width aspect ratio given to the effect, e.g. 720/1280 = 0.5625.
-            sphereEffect.Parameters["NormalMatrixX"].SetValue((float)renderTracer.Viewport.Height / (float)renderTracer.Viewport.Width);
-            sphereEffect.CurrentTechnique.Passes[0].Apply();
+            outlineEffect.Parameters["NormalMatrixX"].SetValue((float)renderTracer.Viewport.Height / (float)renderTracer.Viewport.Width);
+            outlineEffect.CurrentTechnique.Passes[0].Apply();
             // A line strip of n points has n - 1 segments.
             GameCore.RenderContext.RenderTracer.Device.DrawPrimitives(PrimitiveType.LineStrip, 0, Vertices.Count - 1);
 
@@ -312,7 +312,7 @@ namespace Drawables
         public void OnMouseUp(MouseButtons buttonState, Vector2 mousePos)
         {
             // Rebuilds only if a drag changed a point since the last release.
-            if (doCalcTemp)
+            if (pointsMoved)
             {
 
                 VTLock._mutexBulletThread.WaitOne();
@@ -344,7 +344,7 @@ namespace Drawables
 
             }
             // Cleared even without a rebuild, so a later click with no drag causes none.
-            doCalcTemp = false;
+            pointsMoved = false;
         }
 
         public void OnMouseMove(MouseButtons buttonState, Vector2 mousePos)
@@ -359,7 +359,7 @@ namespace Drawables
 
         public object GetInterface()
         {
-            return this as object;
+            return this;
         }
 
         #endregion
