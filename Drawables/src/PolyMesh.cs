@@ -134,9 +134,7 @@ namespace Drawables
 				// buffers are reused.
 				if ((GpuVertexBuffer == null) || Rebuild)
 				{
-					{
-						BuildPolyMesh();
-					}
+					BuildPolyMesh();
 				}
 
 				SetupModelData();
@@ -159,83 +157,82 @@ namespace Drawables
 		{
 			// The copy rebuilds from the outline; setters after Initialize rebuild again for each
 			// value that differs from the new object's defaults.
-			Drawables.PolyMesh ret = new Drawables.PolyMesh();
-			ret.ModelDescription = (Interfaces.DataDescription)ModelDescription.Clone();
+			Drawables.PolyMesh clone = new Drawables.PolyMesh();
+			clone.ModelDescription = (Interfaces.DataDescription)ModelDescription.Clone();
 			// The copy's name is the source name with a stored suffix.
-			ret.Name = Name + AssemblyLoading.EmbeddedPayloadTwo.GetString(1192);
-			ret.Vertices = new System.Collections.Generic.List<Microsoft.Xna.Framework.Vector3>(this.Vertices);
-			ret.Initialize();
-			ret.UseBvhCollision = this.UseBvhCollision;
-			ret.Extrude = this.Extrude;
-			ret.Steps = this.Steps;
-			ret.Smooth = this.Smooth;
-			ret.SetupCollisionData();
-			return ret;
+			clone.Name = Name + AssemblyLoading.EmbeddedPayloadTwo.GetString(1192);
+			clone.Vertices = new System.Collections.Generic.List<Microsoft.Xna.Framework.Vector3>(this.Vertices);
+			clone.Initialize();
+			clone.UseBvhCollision = this.UseBvhCollision;
+			clone.Extrude = this.Extrude;
+			clone.Steps = this.Steps;
+			clone.Smooth = this.Smooth;
+			clone.SetupCollisionData();
+			return clone;
 		}
 
 		public override object CreateObject(Interfaces.SerializableDictionary<object, object> serializeBag, Interfaces.IResourceManager resourceManager, Interfaces.SceneRoots sceneRoots)
 		{
-			Drawables.PolyMesh inner = null;
-			inner = new Drawables.PolyMesh();
-			sceneRoots.WorldRoot.AddChild(inner);
+			Drawables.PolyMesh polyMesh = new Drawables.PolyMesh();
+			sceneRoots.WorldRoot.AddChild(polyMesh);
 			if (serializeBag.ContainsKey(AssemblyLoading.EmbeddedPayloadTwo.GetString(136)))
 			{
-				inner.ModelDescription = (Interfaces.DataDescription)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(136)]);
+				polyMesh.ModelDescription = (Interfaces.DataDescription)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(136)]);
 			}
 
 			if (serializeBag.ContainsKey(AssemblyLoading.EmbeddedPayloadTwo.GetString(155)))
 			{
-				inner.Name = (string)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(155)]);
+				polyMesh.Name = (string)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(155)]);
 			}
 
 			// WorldTransform is restored before Initialize because mirroring during the build
 			// reads it.
-			inner.WorldTransform = (Microsoft.Xna.Framework.Matrix)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(164)]);
-			inner.Vertices = (System.Collections.Generic.List<Microsoft.Xna.Framework.Vector3>)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(1203)]);
+			polyMesh.WorldTransform = (Microsoft.Xna.Framework.Matrix)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(164)]);
+			polyMesh.Vertices = (System.Collections.Generic.List<Microsoft.Xna.Framework.Vector3>)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(1203)]);
 			// Initialize builds the mesh once; each setter below that changes a value triggers a
 			// further rebuild under the locks.
-			inner.Initialize();
-			inner.Extrude = (float)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(1220)]);
-			inner.Steps = (int)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(1235)]);
-			inner.UseBvhCollision = (bool)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(193)]);
+			polyMesh.Initialize();
+			polyMesh.Extrude = (float)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(1220)]);
+			polyMesh.Steps = (int)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(1235)]);
+			polyMesh.UseBvhCollision = (bool)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(193)]);
 			// Smooth and the mirror flags are optional keys, so a bag without them keeps the
 			// defaults; the keys read without a check above and below must be present or the
 			// lookup throws.
 			if (serializeBag.ContainsKey(AssemblyLoading.EmbeddedPayloadTwo.GetString(1246)))
 			{
-				inner.Smooth = (bool)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(1246)]);
+				polyMesh.Smooth = (bool)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(1246)]);
 			}
 
 			if (serializeBag.ContainsKey(AssemblyLoading.EmbeddedPayloadTwo.GetString(1259)))
 			{
-				inner.MirrorX = (bool)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(1259)]);
+				polyMesh.MirrorX = (bool)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(1259)]);
 			}
 
 			if (serializeBag.ContainsKey(AssemblyLoading.EmbeddedPayloadTwo.GetString(1274)))
 			{
-				inner.MirrorY = (bool)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(1274)]);
+				polyMesh.MirrorY = (bool)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(1274)]);
 			}
 
 			if (serializeBag.ContainsKey(AssemblyLoading.EmbeddedPayloadTwo.GetString(1289)))
 			{
-				inner.MirrorZ = (bool)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(1289)]);
+				polyMesh.MirrorZ = (bool)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(1289)]);
 			}
 
 			// Restored again because the setters' rebuilds can move Translation when BVH collision
 			// is off; the last assignment after collision setup is the one that stays.
-			inner.WorldTransform = (Microsoft.Xna.Framework.Matrix)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(164)]);
+			polyMesh.WorldTransform = (Microsoft.Xna.Framework.Matrix)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(164)]);
 			if (serializeBag.ContainsKey(AssemblyLoading.EmbeddedPayloadTwo.GetString(136)))
 			{
-				inner.ModelDescription = (Interfaces.DataDescription)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(136)]);
+				polyMesh.ModelDescription = (Interfaces.DataDescription)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(136)]);
 			}
 
 			// The saved ID is required; FixID may alter it to avoid a clash, and the object uses
 			// what it returns.
 			ushort id = (ushort)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(469)]);
-			inner.ID = Interfaces.IDGenerator.FixID(ref id, inner);
-			inner.SetupCollisionData();
-			inner.WorldTransform = (Microsoft.Xna.Framework.Matrix)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(164)]);
-			return inner;
+			polyMesh.ID = Interfaces.IDGenerator.FixID(ref id, polyMesh);
+			polyMesh.SetupCollisionData();
+			polyMesh.WorldTransform = (Microsoft.Xna.Framework.Matrix)(serializeBag[AssemblyLoading.EmbeddedPayloadTwo.GetString(164)]);
+			return polyMesh;
 		}
 
 		public override bool SerializeOjects(out Interfaces.SerializableDictionary<object, object> serializeBag, out System.Type[] xmlTypes)
@@ -547,33 +544,33 @@ namespace Drawables
 			// sample points.
 			if (_smooth)
 			{
-				Xna.Tools.ExtendedCurve targetShaftPosX = new Xna.Tools.ExtendedCurve();
-				Xna.Tools.ExtendedCurve targetShaftPosY = new Xna.Tools.ExtendedCurve();
-				Xna.Tools.ExtendedCurve targetShaftPosZ = new Xna.Tools.ExtendedCurve();
+				Xna.Tools.ExtendedCurve outlineX = new Xna.Tools.ExtendedCurve();
+				Xna.Tools.ExtendedCurve outlineY = new Xna.Tools.ExtendedCurve();
+				Xna.Tools.ExtendedCurve outlineZ = new Xna.Tools.ExtendedCurve();
 				for (int i = AssemblyLoading.EmbeddedPayloadOne.GetInt(1680); i < vertices3D.Count; i += AssemblyLoading.EmbeddedPayloadOne.GetInt(1684))
 				{
-					targetShaftPosX.Keys.Add(new Microsoft.Xna.Framework.CurveKey(i, vertices3D[i].X));
-					targetShaftPosY.Keys.Add(new Microsoft.Xna.Framework.CurveKey(i, vertices3D[i].Y));
-					targetShaftPosZ.Keys.Add(new Microsoft.Xna.Framework.CurveKey(i, vertices3D[i].Z));
+					outlineX.Keys.Add(new Microsoft.Xna.Framework.CurveKey(i, vertices3D[i].X));
+					outlineY.Keys.Add(new Microsoft.Xna.Framework.CurveKey(i, vertices3D[i].Y));
+					outlineZ.Keys.Add(new Microsoft.Xna.Framework.CurveKey(i, vertices3D[i].Z));
 				}
 
 				// One extra key at position Count, taken from an existing vertex, lets the curve
 				// run past the last vertex back toward the outline's start, so the resampled
 				// outline is closed.
-				targetShaftPosX.Keys.Add(new Microsoft.Xna.Framework.CurveKey(vertices3D.Count, vertices3D[AssemblyLoading.EmbeddedPayloadOne.GetInt(1688)].X));
-				targetShaftPosY.Keys.Add(new Microsoft.Xna.Framework.CurveKey(vertices3D.Count, vertices3D[AssemblyLoading.EmbeddedPayloadOne.GetInt(1692)].Y));
-				targetShaftPosZ.Keys.Add(new Microsoft.Xna.Framework.CurveKey(vertices3D.Count, vertices3D[AssemblyLoading.EmbeddedPayloadOne.GetInt(1696)].Z));
-				targetShaftPosX.ComputeTangents((Microsoft.Xna.Framework.CurveTangent)AssemblyLoading.EmbeddedPayloadOne.GetInt(1700), (Microsoft.Xna.Framework.CurveTangent)AssemblyLoading.EmbeddedPayloadOne.GetInt(1704));
-				targetShaftPosY.ComputeTangents((Microsoft.Xna.Framework.CurveTangent)AssemblyLoading.EmbeddedPayloadOne.GetInt(1708), (Microsoft.Xna.Framework.CurveTangent)AssemblyLoading.EmbeddedPayloadOne.GetInt(1712));
-				targetShaftPosZ.ComputeTangents((Microsoft.Xna.Framework.CurveTangent)AssemblyLoading.EmbeddedPayloadOne.GetInt(1716), (Microsoft.Xna.Framework.CurveTangent)AssemblyLoading.EmbeddedPayloadOne.GetInt(1720));
+				outlineX.Keys.Add(new Microsoft.Xna.Framework.CurveKey(vertices3D.Count, vertices3D[AssemblyLoading.EmbeddedPayloadOne.GetInt(1688)].X));
+				outlineY.Keys.Add(new Microsoft.Xna.Framework.CurveKey(vertices3D.Count, vertices3D[AssemblyLoading.EmbeddedPayloadOne.GetInt(1692)].Y));
+				outlineZ.Keys.Add(new Microsoft.Xna.Framework.CurveKey(vertices3D.Count, vertices3D[AssemblyLoading.EmbeddedPayloadOne.GetInt(1696)].Z));
+				outlineX.ComputeTangents((Microsoft.Xna.Framework.CurveTangent)AssemblyLoading.EmbeddedPayloadOne.GetInt(1700), (Microsoft.Xna.Framework.CurveTangent)AssemblyLoading.EmbeddedPayloadOne.GetInt(1704));
+				outlineY.ComputeTangents((Microsoft.Xna.Framework.CurveTangent)AssemblyLoading.EmbeddedPayloadOne.GetInt(1708), (Microsoft.Xna.Framework.CurveTangent)AssemblyLoading.EmbeddedPayloadOne.GetInt(1712));
+				outlineZ.ComputeTangents((Microsoft.Xna.Framework.CurveTangent)AssemblyLoading.EmbeddedPayloadOne.GetInt(1716), (Microsoft.Xna.Framework.CurveTangent)AssemblyLoading.EmbeddedPayloadOne.GetInt(1720));
 				// Steps divides here, so it must never reach this point as zero; the Steps setter
 				// clamps it to a stored range.
 				System.Single normalizedStep = AssemblyLoading.EmbeddedPayloadOne.GetFloat(1724) / Steps;
 				for (int i = AssemblyLoading.EmbeddedPayloadOne.GetInt(1728); i < vertices3D.Count * Steps; i += AssemblyLoading.EmbeddedPayloadOne.GetInt(1732))
 				{
-					float tsx = targetShaftPosX.Evaluate(normalizedStep * i);
-					float tsy = targetShaftPosY.Evaluate(normalizedStep * i);
-					float tsz = targetShaftPosZ.Evaluate(normalizedStep * i);
+					float tsx = outlineX.Evaluate(normalizedStep * i);
+					float tsy = outlineY.Evaluate(normalizedStep * i);
+					float tsz = outlineZ.Evaluate(normalizedStep * i);
 					// Only X and Z are kept; the polygon is triangulated in the XZ plane and the
 					// sampled Y is discarded.
 					points2d.Add(new GeometryUtility.CPoint2D(tsx, tsz));
@@ -608,7 +605,7 @@ namespace Drawables
 						vertexCoords.Add(coord);
 					}
 
-					System.Int16 index = (System.Int16)((System.Collections.Generic.List<Microsoft.Xna.Framework.Vector3>)vertexCoords).IndexOf(coord);
+					System.Int16 index = (System.Int16)vertexCoords.IndexOf(coord);
 					indexCoordsList.Add(index);
 				}
 			}
@@ -681,18 +678,16 @@ namespace Drawables
 				upVectorCurve.Keys.Add(new Microsoft.Xna.Framework.CurveKey(AssemblyLoading.EmbeddedPayloadOne.GetFloat(1872), AssemblyLoading.EmbeddedPayloadOne.GetFloat(1876)));
 				System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<Microsoft.Xna.Framework.Vector3>> shaftCoords = ObjectHelper.ExtrudePointsAlongCurve(points, radiusCurve, distanceCurve, upVectorCurve, radiusCurve.Keys.Count, Microsoft.Xna.Framework.Matrix.Identity, AssemblyLoading.EmbeddedPayloadOne.GetInt(1880) != 0, Microsoft.Xna.Framework.Vector3.Zero, AssemblyLoading.EmbeddedPayloadOne.GetFloat(1884), AssemblyLoading.EmbeddedPayloadOne.GetFloat(1888), AssemblyLoading.EmbeddedPayloadOne.GetInt(1892) != 0);
 				PinballShared.ShaftVertexFormat[] vertices = new PinballShared.ShaftVertexFormat[shaftCoords.Count * points.Count];
-				System.Collections.Generic.List<Microsoft.Xna.Framework.Vector3> shaftCoordsFlat = new System.Collections.Generic.List<Microsoft.Xna.Framework.Vector3>();
 				foreach (int key in shaftCoords.Keys)
 				{
 					// Wall vertices are laid out ring by ring: ring key starts at key times the
 					// closed outline length, and its points follow in order.
 					int start = key * points.Count;
-					int dump = AssemblyLoading.EmbeddedPayloadOne.GetInt(1896);
+					int offset = AssemblyLoading.EmbeddedPayloadOne.GetInt(1896);
 					foreach (Microsoft.Xna.Framework.Vector3 v in shaftCoords[key])
 					{
-						vertices[start + dump] = new PinballShared.ShaftVertexFormat(v, Microsoft.Xna.Framework.Vector3.One, Microsoft.Xna.Framework.Vector2.Zero);
-						dump += AssemblyLoading.EmbeddedPayloadOne.GetInt(1900);
-						shaftCoordsFlat.Add(v);
+						vertices[start + offset] = new PinballShared.ShaftVertexFormat(v, Microsoft.Xna.Framework.Vector3.One, Microsoft.Xna.Framework.Vector2.Zero);
+						offset += AssemblyLoading.EmbeddedPayloadOne.GetInt(1900);
 					}
 				}
 
@@ -735,11 +730,11 @@ namespace Drawables
 
 			// Collision data is grouped as one model holding one list per part.
 			_vertexCoordsPart = new System.Collections.Generic.List<System.Collections.Generic.List<System.Collections.Generic.List<Microsoft.Xna.Framework.Vector3>>>();
-			System.Collections.Generic.List<System.Collections.Generic.List<Microsoft.Xna.Framework.Vector3>> coord1 = new System.Collections.Generic.List<System.Collections.Generic.List<Microsoft.Xna.Framework.Vector3>>();
-			_vertexCoordsPart.Add(coord1);
+			System.Collections.Generic.List<System.Collections.Generic.List<Microsoft.Xna.Framework.Vector3>> modelVertices = new System.Collections.Generic.List<System.Collections.Generic.List<Microsoft.Xna.Framework.Vector3>>();
+			_vertexCoordsPart.Add(modelVertices);
 			_indexCoordsPart = new System.Collections.Generic.List<System.Collections.Generic.List<System.Collections.Generic.List<int>>>();
-			System.Collections.Generic.List<System.Collections.Generic.List<System.Int32>> intCoord1 = new System.Collections.Generic.List<System.Collections.Generic.List<System.Int32>>();
-			_indexCoordsPart.Add(intCoord1);
+			System.Collections.Generic.List<System.Collections.Generic.List<System.Int32>> modelIndices = new System.Collections.Generic.List<System.Collections.Generic.List<System.Int32>>();
+			_indexCoordsPart.Add(modelIndices);
 			int count = AssemblyLoading.EmbeddedPayloadOne.GetInt(1948);
 			foreach (SubObjectInfo subInfo in SubObjectsParts)
 			{
