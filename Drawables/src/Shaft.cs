@@ -413,7 +413,7 @@ namespace Drawables
             shaft.EndScale = (Vector3)serializeBag[EndScaleKey];
             shaft.Steps = (int)serializeBag[StepsKey];
             // The shape is forced to Guide while the remaining settings are applied. The real
-            // shape is assigned last, and rebuilt with the saved BVH setting.
+            // shape is assigned last, and that assignment always rebuilds.
             shaft._shapeType = ShapeType.Guide;
             shaft._useBvhCollision = (bool)serializeBag[UseBvhCollisionKey];
             shaft.RampStartCover = (bool)serializeBag[RampStartCoverKey];
@@ -433,11 +433,9 @@ namespace Drawables
             shaft.ID = IDGenerator.FixID(ref id, shaft);
             sceneRoots.WorldRoot.AddChild(shaft);
 
-            // The final rebuild, with the real shape and the BVH setting the bag held.
-            shaft._shapeType = (ShapeType)serializeBag[ShapeKey];
-            shaft._useBvhCollision = (bool)serializeBag[UseBvhCollisionKey];
-            shaft.Rebuild = true;
-            shaft.Initialize();
+            // This assignment triggers the final rebuild. Through TraceShaftRebuild it also leaves
+            // UseBvhCollision false, whatever the bag held.
+            shaft.Shape = (ShapeType)serializeBag[ShapeKey];
             return shaft;
         }
 

@@ -29,7 +29,6 @@ namespace Drawables.Tests
         private static Shaft RestoredShaft()
         {
             var saved = Build.Shaft(Shaft.ShapeType.Guide, Build.FourPoints);
-            saved.UseBvhCollision = false;
             saved.SerializeOjects(out var bag, out _);
             return (Shaft)new Shaft().CreateObject(bag, GameCore.ResourceManager, new SceneRoots { WorldRoot = new SceneNode() });
         }

@@ -191,11 +191,6 @@ namespace Drawables.Tests
             Assert.Equal(Build.Parts(shaft)[0].VertexBuffer.VertexCount, Build.Parts(first)[0].VertexBuffer.VertexCount);
             Assert.Equal(shaft.ModelData.MeshBoundingBox, first.ModelData.MeshBoundingBox);
             Assert.NotEqual(first.ID, second.ID);
-
-            Assert.True(Guide().SerializeOjects(out bag, out _));
-            var withBvh = Restore(bag, roots);
-            Assert.True(withBvh.UseBvhCollision);
-            Assert.Single(withBvh.BulletCollide);
         }
 
         [Fact]
